@@ -53,14 +53,14 @@ public static class CachesDisco
     {
         // Una raíz equivocada en un listado recursivo vaciaría el disco. Solo
         // dos carpetas entran: previews y mini.
-        var datos = Path.GetFullPath(Config.Datos).TrimEnd('\\', '/') + "\\";
+        var datos = Path.GetFullPath(Config.Datos).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         var full = Path.GetFullPath(raiz).TrimEnd('\\', '/');
         var nombre = Path.GetFileName(full);
-        if (!(full + "\\").StartsWith(datos, StringComparison.OrdinalIgnoreCase)
+        if (!(full + Path.DirectorySeparatorChar).StartsWith(datos, StringComparison.OrdinalIgnoreCase)
             || (nombre != "previews" && nombre != "mini"))
             throw new InvalidOperationException("carpeta no permitida: " + raiz);
         if (tope <= 0 || !Directory.Exists(full)) return (0, 0, 0);
-        var indice = Path.Combine(full, "indice") + "\\";
+        var indice = Path.Combine(full, "indice") + Path.DirectorySeparatorChar;
         var ficheros = new List<FileInfo>();
         foreach (var f in new DirectoryInfo(full).EnumerateFiles("*", SearchOption.AllDirectories))
             if ((f.Attributes & FileAttributes.ReparsePoint) == 0) ficheros.Add(f);

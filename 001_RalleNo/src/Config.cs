@@ -121,7 +121,9 @@ public sealed class Config
 
     // ----- estado estático -----
 
-    public static readonly string Datos = Path.Combine(
+    /// <summary>Carpeta de datos: VELBEREX_BETA_DATOS si tiene valor (pruebas y copias aparte).</summary>
+    public static readonly string Datos = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("VELBEREX_BETA_DATOS"))
+        ? Environment.GetEnvironmentVariable("VELBEREX_BETA_DATOS")! : Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "callaLioBeta");
 
     public static Config Actual { get; private set; } = new();

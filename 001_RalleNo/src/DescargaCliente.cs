@@ -187,7 +187,7 @@ public static class DescargaCliente
 
     private static async Task<string> Md5Async(string ruta, CancellationToken ct)
     {
-        await using var f = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.Read, 80 * 1024, useAsync: true);
+        using var f = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.Read, 80 * 1024, useAsync: true);
         byte[] h = await MD5.HashDataAsync(f, ct);
         return Convert.ToHexString(h).ToLowerInvariant();
     }
@@ -242,8 +242,8 @@ public static class DescargaCliente
                             }
                             if (code != 206 || rsp.Content.Headers.ContentRange?.From != desde + hecho)
                                 throw new Reintentable("el servidor no admitió el trozo (HTTP " + code + ")");
-                            await using Stream cuerpo = await rsp.Content.ReadAsStreamAsync(grupo.Token);
-                            await using var salida = new FileStream(trozo,
+                            using Stream cuerpo = await rsp.Content.ReadAsStreamAsync(grupo.Token);
+                            using var salida = new FileStream(trozo,
                                 hecho > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, 256 * 1024, useAsync: true);
                             byte[] buf = new byte[128 * 1024];
                             while (true)
@@ -284,12 +284,12 @@ public static class DescargaCliente
         if (tareas.Any(t => !t.IsCompletedSuccessfully))
             throw new Reintentable("la descarga por trozos se interrumpió");
         string uniendo = parte + ".uniendo";
-        await using (var salida = new FileStream(uniendo, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true))
+        using (var salida = new FileStream(uniendo, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true))
             for (int i = 0; i < Trozos; i++)
             {
                 string trozo = RutaTrozo(parte, Trozos, i);
                 if (!File.Exists(trozo)) continue;
-                await using var fe = new FileStream(trozo, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, useAsync: true);
+                using var fe = new FileStream(trozo, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, useAsync: true);
                 await fe.CopyToAsync(salida, 1024 * 1024, ct);
             }
         File.Move(uniendo, parte, overwrite: true);
@@ -358,8 +358,8 @@ public static class DescargaCliente
                         else if (code is 200 or 206)
                         { modo = "scratch"; fm = FileMode.Create; contado = 0; }
                         else throw new Reintentable("HTTP " + code);
-                        await using Stream cuerpo = await rsp.Content.ReadAsStreamAsync(ct);
-                        await using (var salida = new FileStream(parte, fm, FileAccess.Write, FileShare.Read, 256 * 1024, useAsync: true))
+                        using Stream cuerpo = await rsp.Content.ReadAsStreamAsync(ct);
+                        using (var salida = new FileStream(parte, fm, FileAccess.Write, FileShare.Read, 256 * 1024, useAsync: true))
                         {
                             byte[] buf = new byte[128 * 1024];
                             while (true)

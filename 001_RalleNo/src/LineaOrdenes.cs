@@ -37,7 +37,7 @@ public static class LineaOrdenes
         try
         {
             var partes = Separa(linea);
-            return partes.Length > 0 ? partes[1..] : partes;
+            return partes.Length > 0 ? partes.Skip(1).ToArray() : partes;
         }
         catch { return null; }
     }
@@ -116,5 +116,5 @@ public static class LineaOrdenes
 
     // Solo vale una lectura completa.
     private static bool Lee(IntPtr h, IntPtr dir, byte[] buf, int n)
-        => ReadProcessMemory(h, dir, buf, n, out var leidos) && (long)leidos == n;
+        => ReadProcessMemory(h, dir, buf, (IntPtr)n, out var leidos) && (long)leidos == n;
 }

@@ -106,7 +106,7 @@ public static class Miniaturas
                     // Streaming a disco, sin cargar la imagen entera en memoria.
                     using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
                     if (!resp.IsSuccessStatusCode) throw new IOException("CDN " + (int)resp.StatusCode);
-                    await using (var f = File.Create(tmp))
+                    using (var f = File.Create(tmp))
                         await (await resp.Content.ReadAsStreamAsync()).CopyToAsync(f);
                     if (new FileInfo(tmp).Length == 0) throw new IOException("miniatura vacía");
                     File.Move(tmp, ruta, true);

@@ -53,7 +53,7 @@ public static class Precalentar
         {
             try
             {
-                var (_, ent) = Acciones.Preparar(id);
+                var (_, ent, _) = Acciones.Preparar(id);
                 var extPref = Acciones.FormatoSiHay(Conexiones.Destino, ent.Ric) ?? "max";
                 var dir = Resolver.DirModelo(ent.Codigo, ent.Titulo);
                 if (extPref == "max" ? File.Exists(Path.Combine(dir, "_LISTO")) : Descargas.PrincipalGuardado(dir, extPref) != null)

@@ -298,7 +298,7 @@ public static class PreviewsNuevas
                     {
                         throw new IOException("no es una imagen (" + tipo + ")");
                     }
-                    await using (var fs = File.Create(tmp))
+                    using (var fs = File.Create(tmp))
                     {
                         await (await resp.Content.ReadAsStreamAsync()).CopyToAsync(fs);
                     }

@@ -184,7 +184,7 @@ public static class PuenteUnity {
       try { valor = File.Exists(valor[1..]) ? File.ReadAllText(valor[1..]).Trim() : ""; }
       catch { return r; }
     }
-    foreach (var tr in valor.Split(new[] { ';', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
+    foreach (var tr in valor.Split(new[] { ';', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0)) {
       var i = tr.IndexOf('|');
       if (i > 0) {
         var v = VersionCorta(tr[..i]);

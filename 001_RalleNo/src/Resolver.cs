@@ -1,6 +1,7 @@
 namespace RalleNo;
 
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -30,6 +31,14 @@ public sealed class ErrorResolver : Exception
 /// </summary>
 public static class Resolver
 {
+    // Descarga a medias: <ruta>.kit.parte; su prueba (md5 y tamaño esperados): <ruta>.md5.parte.
+    // Acaban en .parte, que ninguna ruta del servidor puede llevar (RutaSegura).
+    public const string SufPrueba = ".md5.parte";
+    public const string SufKit = ".kit";
+    public const string SufParte = ".parte";
+
+    public static string MarcaPrueba(string md5, long bytes) => md5 + ":" + bytes.ToString(CultureInfo.InvariantCulture);
+
     private const int MaxTitulo = 28;
     private const int PresupuestoRuta = 120;
 

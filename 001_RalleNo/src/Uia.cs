@@ -139,4 +139,12 @@ internal static partial class Uia
         int Longitud();                                      // 3: Length
         IElem Elemento(int i);                               // 4: GetElement
     }
+
+    [ComImport, Guid("352ffba8-0973-437c-a61f-f64cafd81df9")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface ICond { }
+
+    // CLSID de CUIAutomation (UIAutomationClient.h).
+    [ComImport, Guid("ff48dba4-60ef-4201-aa87-54103eef594e")]
+    internal class CUIAutomation { }
 }

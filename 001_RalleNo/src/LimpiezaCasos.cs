@@ -1,0 +1,6 @@
+namespace RalleNo;
+
+public static class LimpiezaCasos
+{
+    public static int Ejecutar() => throw new NotImplementedException();
+}

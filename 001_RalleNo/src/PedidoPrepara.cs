@@ -1,0 +1,5 @@
+namespace RalleNo;
+
+public sealed class PedidoPrepara
+{
+}
