@@ -41,7 +41,7 @@ public static class PuenteUnity {
     var p = v.Split('.');
     if (p[0] == "6") return true;
     int año = int.Parse(p[0]), minor = int.Parse(p[1]);
-    return año <= 2021 ? minor >= 3 : año <= 2100;
+    return año < 2021 ? false : año == 2021 ? minor >= 3 : año <= 2100;
   }
 
   /// <summary>
