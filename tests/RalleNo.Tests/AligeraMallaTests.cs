@@ -72,6 +72,21 @@ public class AligeraMallaTests
     }
 
     [Fact]
+    public async Task ElEnvioARevitMandaLiteGltfYAvisaDelAvance()
+    {
+        string gltf = Rejilla(360);   // 259 200 triángulos: más que el tope de Revit
+        var avance = new List<int>();
+
+        string ruta = await PuenteRevit.RutaParaEnviarAsync(gltf, "PRUEBA", avance.Add, CancellationToken.None);
+
+        Assert.Equal(Path.Combine(DirModelo(gltf), PuenteRevit.PerfilAligerado.Subcarpeta, "lite.gltf"), ruta);
+        Assert.Equal(100, avance.Last());
+        using var doc = JsonDocument.Parse(File.ReadAllText(ruta));
+        int acc = doc.RootElement.GetProperty("meshes")[0].GetProperty("primitives")[0].GetProperty("indices").GetInt32();
+        Assert.InRange(doc.RootElement.GetProperty("accessors")[acc].GetProperty("count").GetInt64(), 3, PuenteRevit.Tope * 3L);
+    }
+
+    [Fact]
     public void UnaMallaBajoElTopeSeDejaComoEsta()
     {
         string gltf = Rejilla(10);
