@@ -125,7 +125,7 @@ public static class AligeraMalla
                 (int?)v["byteStride"] ?? componentes * (tipo is 5121 ? 1 : tipo is 5123 ? 2 : 4), (int)a["count"]!, tipo);
         }
 
-        // Las primitivas de triángulos con posiciones en float; las demás cuentan, pero se dejan como están.
+        // Las primitivas de triángulos con posiciones en float; las demás se dejan como están.
         var prims = new List<(JsonObject P, uint[] Indices, float[] Pos)>();
         long originales = 0;
         foreach (var p in (raiz["meshes"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
@@ -153,12 +153,13 @@ public static class AligeraMalla
             prims.Add((p, indices, pos));
         }
 
-        if (perfil.SoloSobreTope && originales <= perfil.Tope)
+        // Nada que hacer: se deja como está, y el marcador lo recuerda.
+        var motivo = perfil.SoloSobreTope && originales <= perfil.Tope ? "no pasa del tope" : prims.Count == 0 ? "sin mallas que aligerar" : null;
+        if (motivo is not null)
         {
             EscribeMarcador(marcador, perfil, new Hecho("", false, originales, originales, 0, false), log);
-            return new Resultado(false, "no pasa del tope", originales, originales, 0, false, sw.ElapsedMilliseconds);
+            return new Resultado(false, motivo, originales, originales, 0, false, sw.ElapsedMilliseconds);
         }
-        if (prims.Count == 0) return new Resultado(false, "sin mallas que aligerar", originales, originales, 0, false, sw.ElapsedMilliseconds);
 
         var porProporcion = (long)Math.Ceiling(originales * perfil.Proporcion);
         var topeAplicado = porProporcion > perfil.Tope;
