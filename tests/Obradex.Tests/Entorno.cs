@@ -37,7 +37,7 @@ namespace Obradex.Tests
         public static string Conexiones => Path.Combine(Datos, "conexiones");
 
         /// <summary>El puerto anunciado en el fichero de registro de ese programa.</summary>
-        public static int Puerto(string programa)
+        public static int Puerto(string programa = "*")
         {
             string f = Directory.GetFiles(Conexiones, programa + "-*.json").Single();
             return int.Parse(Json.LeeObjetoPlano(File.ReadAllText(f))["port"]);
