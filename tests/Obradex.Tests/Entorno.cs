@@ -91,6 +91,18 @@ namespace Obradex.Tests
             return ruta;
         }
 
+        /// <summary>Un PNG de 4×4 de un solo color.</summary>
+        public static byte[] Png(System.Drawing.Color c)
+        {
+            using (var b = new System.Drawing.Bitmap(4, 4))
+            using (var ms = new MemoryStream())
+            {
+                using (var g = System.Drawing.Graphics.FromImage(b)) g.Clear(c);
+                b.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                return ms.ToArray();
+            }
+        }
+
         public static Orden Orden(string id, string file, string categoria = "") =>
             new Orden(new Dictionary<string, string> { { "id", id }, { "file", file }, { "name", "Silla #12" }, { "category", categoria } });
     }
