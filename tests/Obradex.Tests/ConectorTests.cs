@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.UI;
 using Obradex;
@@ -74,6 +76,53 @@ namespace Obradex.Tests
             }
             finally { con.Para(); }
             Assert.Empty(Directory.GetFiles(Entorno.Conexiones));
+        }
+
+        [Fact]
+        public void Cola_LaOrdenCorreCuandoEstaListaYQuedaEnLast()
+        {
+            AppDomain.CurrentDomain.SetData("velberex.dir", "revit");
+            var con = new Connector();
+            Assert.True(con.Arranca());
+            int pedidas = 0;
+            con.PideContexto = () => pedidas++;
+            try
+            {
+                int p = Entorno.Puerto();
+                string d = Entorno.Carpeta("cola");
+                string f = Entorno.Gltf(Path.Combine(d, "m.gltf"), new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, new ushort[] { 0, 1, 2 },
+                    "[{\"attributes\":{\"POSITION\":0},\"indices\":1}]");
+                // En Linux ValidaRutas rechaza toda ruta (sin letra de unidad): la orden entra a la cola directamente.
+                var cola = (List<Orden>)typeof(Connector).GetField("cola", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(con);
+                Orden Orden(string id) => new Orden(new Dictionary<string, string> { { "id", id }, { "file", f },
+                    { "ready", Path.Combine(d, "_LISTO_gltf") }, { "error", Path.Combine(d, "_ERROR_gltf") }, { "progress", Path.Combine(d, "_PROGRESO") } });
+                cola.Add(Orden("A1"));
+                File.WriteAllText(Path.Combine(d, "_PROGRESO"), "42;0;0");
+                con.Tick();
+                Assert.False(con.HayTrabajo);
+                Assert.Contains("\"current\":{\"id\":\"A1\",\"phase\":\"download\",\"pct\":42}", Entorno.Pide(p, "STATE"));
+
+                File.WriteAllText(Path.Combine(d, "_LISTO_gltf"), "m.gltf");
+                con.Tick();
+                Assert.True(con.HayTrabajo);
+                Assert.Equal(1, pedidas);
+                con.EjecutaPendiente(Entorno.Revit());
+                string estado = Entorno.Pide(p, "STATE");
+                Assert.Contains("\"current\":null", estado);
+                Assert.Matches("\"last\":\\{\"id\":\"A1\",\"when\":\"[^\"]+\",\"ok\":true,\"objects\":1,\"missing\":\\[\\],\"msTotal\":\\d+,\"error\":\"\"\\}", estado);
+
+                File.Delete(Path.Combine(d, "_LISTO_gltf"));
+                File.WriteAllText(Path.Combine(d, "_ERROR_gltf"), "Download failed\nsegunda");
+                cola.Add(Orden("B2"));
+                con.Tick();
+                Assert.Contains("\"ok\":false,\"objects\":0,\"missing\":[],\"msTotal\":", estado = Entorno.Pide(p, "STATE"));
+                Assert.Contains("\"error\":\"Download failed\"}", estado);
+            }
+            finally
+            {
+                con.Para();
+                AppDomain.CurrentDomain.SetData("velberex.dir", null);
+            }
         }
 
         [Fact]
