@@ -9,12 +9,7 @@ namespace System.Runtime.Loader
 {
     public class AssemblyLoadContext
     {
-        public AssemblyLoadContext(string name, bool isCollectible)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
+        public AssemblyLoadContext(string name, bool isCollectible) { }
 
         public Assembly LoadFromStream(Stream assembly)
         {

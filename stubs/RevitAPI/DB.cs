@@ -223,11 +223,10 @@ namespace Autodesk.Revit.DB
 
     public class DirectShapeType : Element
     {
-        public ElementId CategoryId { get; private set; }
         public IList<GeometryObject> Forma { get; private set; }
 
         public static DirectShapeType Create(Document doc, string nombre, ElementId categoria) =>
-            doc.Agrega(new DirectShapeType { Name = nombre, CategoryId = categoria });
+            doc.Agrega(new DirectShapeType { Name = nombre });
 
         public void SetShape(IList<GeometryObject> forma) { Forma = forma; }
     }
@@ -238,12 +237,11 @@ namespace Autodesk.Revit.DB
         public string ApplicationDataId { get; set; }
         public ElementId TypeId { get; private set; }
         public ElementId CategoryId { get; private set; }
-        public string Definicion { get; private set; }
         public Transform Transformacion { get; private set; }
 
         public static DirectShape CreateElementInstance(Document doc, ElementId tipo, ElementId categoria,
             string definicion, Transform t) =>
-            doc.Agrega(new DirectShape { TypeId = tipo, CategoryId = categoria, Definicion = definicion, Transformacion = t });
+            doc.Agrega(new DirectShape { TypeId = tipo, CategoryId = categoria, Transformacion = t });
 
         public static bool IsValidCategoryId(ElementId categoria, Document doc) =>
             doc.CategoriasDirectShape.Contains((BuiltInCategory)categoria.Value);

@@ -39,8 +39,7 @@ namespace Rhino
 
     public class ViewTable
     {
-        public int Redibujados { get; private set; }
-        public void Redraw() { Redibujados++; }
+        public void Redraw() { }
     }
 }
 
