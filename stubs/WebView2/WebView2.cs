@@ -32,7 +32,8 @@ namespace Microsoft.Web.WebView2.WinForms
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            string texto = "Vista web sustituta (sin navegador)\n" + (CoreWebView2?.Source ?? "");
+            string texto = "Vista web sustituta (sin navegador)\n" + (CoreWebView2?.Source ?? "")
+                + (CoreWebView2?.Cargas > 1 ? $"\ncargada {CoreWebView2.Cargas} veces" : "");
             TextRenderer.DrawText(e.Graphics, texto, Font, ClientRectangle, ForeColor,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
         }
@@ -49,6 +50,9 @@ namespace Microsoft.Web.WebView2.Core
 
         /// <summary>Última dirección a la que se navegó.</summary>
         public string Source { get; private set; } = "about:blank";
+
+        /// <summary>Navegaciones hechas (Recargar cuenta otra): la ventana lo muestra.</summary>
+        internal int Cargas { get; private set; }
 
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
@@ -67,6 +71,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationStarting?.Invoke(this, e);
             if (e.Cancel) return;
             Source = uri;
+            Cargas++;
             Navegado?.Invoke();
         }
 
