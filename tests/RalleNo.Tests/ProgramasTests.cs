@@ -258,4 +258,24 @@ public class ProgramasTests : IDisposable
         Assert.True(PuenteUnity.VersionValida("2021.3") && PuenteUnity.VersionValida("2022.1") && PuenteUnity.VersionValida("6.0"));
         Assert.False(PuenteUnity.VersionValida("2020.3") || PuenteUnity.VersionValida("2019.4") || PuenteUnity.VersionValida("2021.2"));
     }
+
+    private static Conexion Con(string programa, params string[] formatos) =>
+        new(programa + "-1", programa, "1", 1, 1, null, "", DateTime.UtcNow,
+            JsonDocument.Parse(JsonSerializer.Serialize(new { formats = formatos })).RootElement,
+            DateTime.UtcNow, DateTime.UtcNow, false, DateTime.MinValue);
+
+    [Fact]
+    public void ReglasDeDestinoYFormato()
+    {
+        Assert.True(Con("blender", "gltf").PuedeSerDestino && Con("blender").PuedeSerDestino);
+        Assert.False(Con("blender", "glb").PuedeSerDestino);
+        Assert.True(Con("sketchup", "glb").PuedeSerDestino && !Con("sketchup", "gltf").PuedeSerDestino);
+        Assert.True(Con("revit", "gltf").PuedeSerDestino && !Con("revit", "glb").PuedeSerDestino);
+        Assert.True(Con("d5", "fbx").PuedeSerDestino && Con("lumion", "fbx").PuedeSerDestino && Con("unreal", "fbx").PuedeSerDestino);
+        Assert.True(Con("3dsmax", "max").PuedeSerDestino && !Con("3dsmax", "gltf").PuedeSerDestino);
+        Assert.False(Con("photoshop", "gltf").PuedeSerDestino);
+        // Sin destino o con 3ds Max se pide el .max.
+        Assert.Equal("max", Acciones.FormatoSiHay(null, "X"));
+        Assert.Equal("max", Acciones.FormatoSiHay(Con("3dsmax", "max"), "X"));
+    }
 }
