@@ -186,6 +186,7 @@ public class ProgramasTests : IDisposable
             Assert.True(version.GetProperty("abierto").GetBoolean());
             await Espera(() => Task.FromResult(Conexiones.ProgramaElegido() is ("blender", "4.2")));
             Assert.Equal(id, (await Api("GET", "/api/estado")).Cuerpo.GetProperty("destino").GetString());
+            Assert.Equal(id, (await Api("POST", "/api/destino", new { id })).Cuerpo.GetProperty("destino").GetString());
         }
         finally { Para(p); }
         await Espera(async () => !(await Api("GET", "/api/estado")).Cuerpo.GetProperty("conexiones").EnumerateArray()
