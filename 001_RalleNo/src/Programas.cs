@@ -80,7 +80,7 @@ public static class Programas
         {
             var inst = instaladas.GetValueOrDefault(p.Id) ?? new();
             var abiertasDe = abiertas.GetValueOrDefault(p.Id) ?? new HashSet<string>();
-            var deConexiones = conexiones.Where(c => c.Programa == p.Id).Select(c => c.VersionCorta);
+            var deConexiones = conexiones.Where(c => c.Programa == p.Id && c.VersionCorta.Length > 0).Select(c => c.VersionCorta);
             var versiones = new List<Dictionary<string, object?>>();
             foreach (var v in inst.Select(i => i.Version).Concat(abiertasDe).Concat(deConexiones).Distinct().ToList())
             {
