@@ -10,6 +10,7 @@ public class ProgramasTests : IDisposable
     private static readonly bool EnWindows = Path.DirectorySeparatorChar == '\\';
     private readonly string _raiz = Path.Combine(Entorno.Datos, "programas-" + Guid.NewGuid().ToString("N"));
     private readonly Dictionary<string, string> _antes = new();
+    private readonly string _elegido = Config.Actual.ProgramaElegido;
 
     public ProgramasTests()
     {
@@ -21,6 +22,8 @@ public class ProgramasTests : IDisposable
     public void Dispose()
     {
         foreach (var kv in _antes) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+        Config.Actual.ProgramaElegido = _elegido;
+        Config.Guardar();
         Programas.Refrescar();
     }
 
