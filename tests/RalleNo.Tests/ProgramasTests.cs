@@ -10,6 +10,7 @@ public class ProgramasTests : IDisposable
     private static readonly bool EnWindows = Path.DirectorySeparatorChar == '\\';
     private readonly string _raiz = Path.Combine(Entorno.Datos, "programas-" + Guid.NewGuid().ToString("N"));
     private readonly Dictionary<string, string> _antes = new();
+    private readonly string _elegido = Config.Actual.ProgramaElegido;
 
     public ProgramasTests()
     {
@@ -21,6 +22,8 @@ public class ProgramasTests : IDisposable
     public void Dispose()
     {
         foreach (var kv in _antes) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+        Config.Actual.ProgramaElegido = _elegido;
+        Config.Guardar();
         Programas.Refrescar();
     }
 
@@ -186,6 +189,7 @@ public class ProgramasTests : IDisposable
             Assert.True(version.GetProperty("abierto").GetBoolean());
             await Espera(() => Task.FromResult(Conexiones.ProgramaElegido() is ("blender", "4.2")));
             Assert.Equal(id, (await Api("GET", "/api/estado")).Cuerpo.GetProperty("destino").GetString());
+            Assert.Equal(id, (await Api("POST", "/api/destino", new { id })).Cuerpo.GetProperty("destino").GetString());
         }
         finally { Para(p); }
         await Espera(async () => !(await Api("GET", "/api/estado")).Cuerpo.GetProperty("conexiones").EnumerateArray()
@@ -257,5 +261,25 @@ public class ProgramasTests : IDisposable
         // Unity: 2021.3 o posterior (PuenteUnity.cs:38).
         Assert.True(PuenteUnity.VersionValida("2021.3") && PuenteUnity.VersionValida("2022.1") && PuenteUnity.VersionValida("6.0"));
         Assert.False(PuenteUnity.VersionValida("2020.3") || PuenteUnity.VersionValida("2019.4") || PuenteUnity.VersionValida("2021.2"));
+    }
+
+    private static Conexion Con(string programa, params string[] formatos) =>
+        new(programa + "-1", programa, "1", 1, 1, null, "", DateTime.UtcNow,
+            JsonDocument.Parse(JsonSerializer.Serialize(new { formats = formatos })).RootElement,
+            DateTime.UtcNow, DateTime.UtcNow, false, DateTime.MinValue);
+
+    [Fact]
+    public void ReglasDeDestinoYFormato()
+    {
+        Assert.True(Con("blender", "gltf").PuedeSerDestino && Con("blender").PuedeSerDestino);
+        Assert.False(Con("blender", "glb").PuedeSerDestino);
+        Assert.True(Con("sketchup", "glb").PuedeSerDestino && !Con("sketchup", "gltf").PuedeSerDestino);
+        Assert.True(Con("revit", "gltf").PuedeSerDestino && !Con("revit", "glb").PuedeSerDestino);
+        Assert.True(Con("d5", "fbx").PuedeSerDestino && Con("lumion", "fbx").PuedeSerDestino && Con("unreal", "fbx").PuedeSerDestino);
+        Assert.True(Con("3dsmax", "max").PuedeSerDestino && !Con("3dsmax", "gltf").PuedeSerDestino);
+        Assert.False(Con("photoshop", "gltf").PuedeSerDestino);
+        // Sin destino o con 3ds Max se pide el .max.
+        Assert.Equal("max", Acciones.FormatoSiHay(null, "X"));
+        Assert.Equal("max", Acciones.FormatoSiHay(Con("3dsmax", "max"), "X"));
     }
 }
