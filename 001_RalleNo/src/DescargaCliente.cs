@@ -308,9 +308,10 @@ public static class DescargaCliente
     /// <summary>Baja un fichero de la sesión a su `.parte`, comprueba el md5 y lo renombra.</summary>
     private static async Task UnoAsync(Sesion s, string ruta, CancellationToken ct)
     {
-            var f = s.Actual(ruta).Item1;
+            var (f, gen) = s.Actual(ruta);
             string prueba = Path.Combine(s.Dir, ruta + Resolver.SufPrueba);
             string parte = Path.Combine(s.Dir, ruta + Resolver.SufKit + Resolver.SufParte);
+            Directory.CreateDirectory(Path.GetDirectoryName(parte)!);
             Cuenta.Descarga = s.D.Codigo;
             if (File.Exists(prueba))
             {
@@ -330,8 +331,9 @@ public static class DescargaCliente
             {
                 try
                 {
+                    (f, gen) = s.Actual(ruta);   // tras renovar, el enlace y el md5 nuevos
                     if (f.Bytes >= UmbralTrozos)
-                        await PorTrozosAsync(s, f, s.Generacion, ruta, parte, ajusta, ct);
+                        await PorTrozosAsync(s, f, gen, ruta, parte, ajusta, ct);
                     else
                     {
                         using var req = new HttpRequestMessage(HttpMethod.Get, f.Url);
@@ -390,6 +392,7 @@ public static class DescargaCliente
                         Registro.Log($"Descarga: md5 de {ruta} = {md5}, servidor dice {f.Md5}");
                         try { File.Delete(prueba); } catch { }
                         BorraRestos(parte);
+                        ajusta(0);
                         await s.RenovarAsync(s.Generacion, ct);
                         if (s.D.Formato != "max" && ruta == s.D.Principal &&
                             s.Actual(ruta).Item1.Md5 == f.Md5)

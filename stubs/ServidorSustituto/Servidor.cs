@@ -93,7 +93,14 @@ internal sealed class Servidor
             if (fallo != null)
             {
                 if (fallo.PausaMs > 0) Thread.Sleep(fallo.PausaMs);
-                if (fallo.Estado == 0) { ctx.Response.Abort(); return; }
+                if (fallo.Estado == 0)
+                {
+                    // Corte a media respuesta: se anuncia más de lo que se manda y se cierra.
+                    ctx.Response.ContentLength64 = 1000;
+                    ctx.Response.OutputStream.Write(new byte[10], 0, 10);
+                    ctx.Response.Abort();
+                    return;
+                }
                 if (fallo.Estado > 0)
                 {
                     ctx.Response.AddHeader("Retry-After", "0");
