@@ -94,4 +94,36 @@ public class ServidorLocalTests
         var (e2, _) = await Servidor.PideAsync(Servidor.Pedido(HttpMethod.Get, "/api/enlace", Config.Actual.OrigenesPermitidos[0]));
         Assert.Equal(HttpStatusCode.OK, e2);
     }
+
+    [Fact]
+    public void PuertoOcupadoFalla()
+    {
+        _ = Servidor.Base;
+        var ocupado = new TcpListener(IPAddress.Loopback, 0);
+        ocupado.Start();
+        int antes = Config.Actual.PuertoWeb;
+        Config.Actual.PuertoWeb = ((IPEndPoint)ocupado.LocalEndpoint).Port;
+        try { Assert.ThrowsAny<Exception>(() => new ServidorLocal().Iniciar()); }
+        finally { Config.Actual.PuertoWeb = antes; ocupado.Stop(); }
+    }
+
+    [Fact]
+    public async Task InterfazConIndiceDeRepuesto()
+    {
+        _ = Servidor.Base;
+        string ui = Path.Combine(AppContext.BaseDirectory, "ui");
+        Directory.CreateDirectory(ui);
+        File.WriteAllText(Path.Combine(ui, "index.html"), "<p>indice</p>");
+        File.WriteAllText(Path.Combine(ui, "app.js"), "var a;");
+        try
+        {
+            Assert.True(ServidorLocal.UiDisponible);
+            using (var r = await Servidor.Http.GetAsync(Servidor.Base + "/app.js"))
+                Assert.Equal("text/javascript", r.Content.Headers.ContentType.MediaType);
+            foreach (var ruta in new[] { "/", "/modelo/12" })
+                Assert.Equal("<p>indice</p>", await Servidor.Http.GetStringAsync(Servidor.Base + ruta));
+        }
+        finally { Directory.Delete(ui, true); }
+        Assert.False(ServidorLocal.UiDisponible);
+    }
 }
