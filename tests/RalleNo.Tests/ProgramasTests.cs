@@ -173,8 +173,11 @@ public class ProgramasTests : IDisposable
     [Fact]
     public async Task DescubreElProgramaAbiertoLoEligeSoloYLoOlvidaAlCerrarse()
     {
-        InstalacionesFalsas();
+        // Solo Blender instalado (y abierto, el sustituto).
+        Env("VELBEREX_BETA_BLENDER_VERSIONES", "4.2");
+        Env("VELBEREX_BETA_BLENDER_BASE", Dir("blender"));
         Env("VELBEREX_BETA_SIN_AUTO", "");
+        Programas.Refrescar();
         Config.Actual.ProgramaElegido = "";
         Config.Guardar();
         var p = ArrancaPrograma3D("blender", "4.2");
