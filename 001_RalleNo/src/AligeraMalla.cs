@@ -88,7 +88,7 @@ public static class AligeraMalla
 
     /// <param name="gltf">El .gltf del modelo; la carpeta del modelo es la padre de la suya.</param>
     /// <param name="perfil">Por defecto <see cref="SketchUp"/>.</param>
-    /// <param name="progreso">Avance de 0 a 100, una vez por primitiva.</param>
+    /// <param name="progreso">Avance de 0 a 100, una vez por primitiva; 100 también si no hay nada que hacer.</param>
     public static Resultado Aligerar(string gltf, Action<string>? log = null, CancellationToken ct = default,
         Perfil? perfil = null, Action<int>? progreso = null)
     {
@@ -105,8 +105,11 @@ public static class AligeraMalla
         // Hecho después del glTF y con los mismos parámetros: se da por bueno.
         if (LeeMarcador(marcador) is { } previo && previo.Parametros == perfil.Parametros
             && File.GetLastWriteTimeUtc(marcador) >= File.GetLastWriteTimeUtc(gltf) && (!previo.Aligerado || File.Exists(lite)))
+        {
+            progreso?.Invoke(100);
             return new Resultado(previo.Aligerado, "ya estaba hecho", previo.Originales, previo.Finales, previo.Precision,
                 previo.TopeAplicado, sw.ElapsedMilliseconds);
+        }
 
         var raiz = JsonNode.Parse(File.ReadAllBytes(gltf)) as JsonObject ?? throw new InvalidDataException("el .gltf no es un objeto JSON");
         var buffers = raiz["buffers"] as JsonArray ?? new JsonArray();
@@ -158,6 +161,7 @@ public static class AligeraMalla
         if (motivo is not null)
         {
             EscribeMarcador(marcador, perfil, new Hecho("", false, originales, originales, 0, false), log);
+            progreso?.Invoke(100);
             return new Resultado(false, motivo, originales, originales, 0, false, sw.ElapsedMilliseconds);
         }
 
