@@ -360,6 +360,9 @@ public static class DescargaCliente
                         else if (code is 200 or 206)
                         { modo = "scratch"; fm = FileMode.Create; contado = 0; }
                         else throw new Reintentable("HTTP " + code);
+                        // Al empezar de cero, la prueba: si se corta, la próxima vez se reanuda este .parte.
+                        if (modo == "scratch")
+                            await File.WriteAllTextAsync(prueba, Resolver.MarcaPrueba(f.Md5, f.Bytes), ct);
                         using Stream cuerpo = await rsp.Content.ReadAsStreamAsync(ct);
                         using (var salida = new FileStream(parte, fm, FileAccess.Write, FileShare.Read, 256 * 1024, useAsync: true))
                         {
@@ -383,8 +386,6 @@ public static class DescargaCliente
                                 s.Sumar(leido);
                             }
                         }
-                        if (modo == "resume" && contado == 0)
-                            await File.WriteAllTextAsync(prueba, Resolver.MarcaPrueba(f.Md5, f.Bytes), ct);
                     }
                     string md5 = await Md5Async(parte, ct);
                     if (md5 != f.Md5)

@@ -39,9 +39,9 @@ internal sealed class Servidor
 
     /// <summary>
     /// Órdenes de prueba (una línea por la entrada estándar; la app no llega a ellas):
-    /// <c>fallo PATRON ESTADO VECES [CODIGO [AVISO…]]</c> (ESTADO 0 corta la conexión),
+    /// <c>fallo PATRON ESTADO VECES [CODIGO [AVISO…]]</c> (ESTADO 0 corta la conexión; en un fichero, tras la mitad),
     /// <c>pausa PATRON MS VECES</c>, <c>md5mal CODIGO VECES</c> (enlaces con un md5 equivocado),
-    /// <c>visto PATRON</c> (cuántas peticiones «MÉTODO ruta» lo contienen), <c>catalogo [SEMILLA]</c>
+    /// <c>visto PATRON</c> (cuántas peticiones «MÉTODO ruta [Range]» lo contienen), <c>catalogo [SEMILLA]</c>
     /// (vuelve a leer la semilla y sube la versión) y <c>limpiar</c> (quita los fallos pendientes).
     /// </summary>
     public string Orden(string linea)
@@ -63,7 +63,7 @@ internal sealed class Servidor
                         _md5Mal[p[1]] = int.Parse(p[2]);
                         return "ok";
                     case "visto":
-                        return "ok " + _vistos.Count(v => v.Contains(p[1]));
+                        return "ok " + _vistos.Count(v => v.Contains(linea.Substring(6)));
                     case "limpiar":
                         _fallos.Clear();
                         _md5Mal.Clear();
@@ -86,13 +86,18 @@ internal sealed class Servidor
             Fallo? fallo;
             lock (_cerrojo)
             {
-                _vistos.Add(metodo + " " + ruta);
+                _vistos.Add(metodo + " " + ruta + (req.Headers["Range"] is { } r ? " " + r : ""));
                 fallo = _fallos.FirstOrDefault(f => f.Veces > 0 && ruta.Contains(f.Patron));
                 if (fallo != null) fallo.Veces--;
             }
             if (fallo != null)
             {
                 if (fallo.PausaMs > 0) Thread.Sleep(fallo.PausaMs);
+                if (fallo.Estado == 0 && metodo == "GET" && ruta.StartsWith("/ficheros/"))
+                {
+                    Fichero(ctx, ruta.Substring("/ficheros/".Length), cortar: true);
+                    return;
+                }
                 if (fallo.Estado == 0)
                 {
                     // Corte a media respuesta: se anuncia más de lo que se manda y se cierra.
@@ -247,7 +252,7 @@ internal sealed class Servidor
     }
 
     /// <summary>GET /ficheros/{codigo}/{ruta}: el fichero entero (200) o el rango pedido (206 con Content-Range).</summary>
-    private void Fichero(HttpListenerContext ctx, string resto)
+    private void Fichero(HttpListenerContext ctx, string resto, bool cortar = false)
     {
         string raiz = Path.GetFullPath(Datos.DirModelos) + Path.DirectorySeparatorChar;
         string ruta = Path.GetFullPath(Path.Combine(raiz, Uri.UnescapeDataString(resto).Replace('/', Path.DirectorySeparatorChar)));
@@ -275,14 +280,17 @@ internal sealed class Servidor
         {
             f.Position = desde;
             var buf = new byte[81920];
-            for (long queda = hasta - desde + 1; queda > 0;)
+            // Con «cortar», la conexión se cierra a mitad del cuerpo.
+            long total = hasta - desde + 1, enviar = cortar ? total / 2 : total;
+            for (long hecho = 0; hecho < enviar;)
             {
-                int n = f.Read(buf, 0, (int)Math.Min(buf.Length, queda));
+                int n = f.Read(buf, 0, (int)Math.Min(buf.Length, enviar - hecho));
                 if (n <= 0) break;
                 rsp.OutputStream.Write(buf, 0, n);
-                queda -= n;
+                hecho += n;
             }
         }
+        if (cortar) { rsp.OutputStream.Flush(); rsp.Abort(); return; }
         rsp.Close();
     }
 

@@ -65,7 +65,7 @@ public class RemotoTests
 
         Assert.Equal(200, (await Api("POST", "/api/cuenta/salir", "{}")).Estado);
         Assert.False(Cuenta.Conectada);
-        Assert.False((await Api("GET", "/api/estado")).Cuerpo.GetProperty("cuenta").GetProperty("conectado").GetBoolean());
+        Assert.Equal(false, Cuenta.Objeto()["conectado"]);
         using var http = new HttpClient();
         using var req = new HttpRequestMessage(HttpMethod.Get, ServidorPrueba.Url + "/v1/cuenta");
         req.Headers.Authorization = new("Bearer", llave);
@@ -116,6 +116,23 @@ public class RemotoTests
     }
 
     [Fact]
+    public async Task UnaDescargaCortadaSeReanudaDondeSeQuedo()
+    {
+        await Listo();
+        string dir = Limpia("VIEJO04", "Old armchair");
+        const string fichero = "/ficheros/VIEJO04/max/Old_armchair_vray.max";
+        long bytes = new FileInfo(DelServidor("VIEJO04", "max/Old_armchair_vray.max")).Length;
+        ServidorPrueba.Orden($"fallo {fichero} 0 1");
+        Assert.Equal("error", (await Bajar(1004, "VIEJO04")).Estado);
+        Assert.True(File.Exists(Path.Combine(dir, "max", "Old_armchair_vray.max.kit.parte")));
+
+        var d = await Bajar(1004, "VIEJO04");
+        Assert.True(d.Estado == "listo", d.Error);
+        Assert.Equal(1, ServidorPrueba.Vistos($"GET {fichero} bytes={bytes / 2}-"));
+        Assert.Equal(Md5(DelServidor("VIEJO04", "max/Old_armchair_vray.max")), Md5(Path.Combine(dir, "max", "Old_armchair_vray.max")));
+    }
+
+    [Fact]
     public async Task ModeloFueraDelPlanLibreDa403()
     {
         await Listo();
@@ -145,10 +162,11 @@ public class RemotoTests
     public async Task PrepararLlegaAlServidor()
     {
         await Listo();
-        int antes = ServidorPrueba.Vistos("POST /v1/modelo/1004/prepara");
-        Assert.Equal(200, (await Api("POST", "/api/preparar", "{\"id\":1004}")).Estado);
-        for (int i = 0; i < 50 && ServidorPrueba.Vistos("POST /v1/modelo/1004/prepara") == antes; i++) await Task.Delay(100);
-        Assert.Equal(antes + 1, ServidorPrueba.Vistos("POST /v1/modelo/1004/prepara"));
+        Limpia("GRANDE5", "Big sofa");
+        int antes = ServidorPrueba.Vistos("POST /v1/modelo/1005/prepara");
+        Assert.Equal(200, (await Api("POST", "/api/preparar", "{\"id\":1005}")).Estado);
+        for (int i = 0; i < 50 && ServidorPrueba.Vistos("POST /v1/modelo/1005/prepara") == antes; i++) await Task.Delay(100);
+        Assert.Equal(antes + 1, ServidorPrueba.Vistos("POST /v1/modelo/1005/prepara"));
     }
 
     [Fact]
