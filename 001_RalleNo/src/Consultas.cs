@@ -45,7 +45,7 @@ public static class Consultas
             using var r = cmd.ExecuteReader();
             return r.Read() ? (Ficha(r, ctx), Texto(r, 9), Texto(r, 10), Texto(r, 11)) : default;
         });
-        if (f == null) throw new ErrorLocal(404, "NO_ENCONTRADO", "el modelo no existe en el catálogo");
+        if (f == null) throw NoEncontrado();
         string? ric = f["ric"] as string, marca = f["marca"] as string;
         f["codigo"] = codigo;
         f["ruta"] = ruta;
