@@ -40,6 +40,8 @@ public static class Programas
     private static LumionInfo? _lumion;
     private static List<ProyectoUnity> _unity = new();
     private static DateTime _abiertasCuando = DateTime.MinValue;
+    private static int _generacion;
+    private static Task? _mirando;
 
     private static readonly TimeSpan VigenciaAbiertas = TimeSpan.FromSeconds(3);
     private static readonly TimeSpan VigenciaInstaladas = TimeSpan.FromMinutes(1);
@@ -55,6 +57,7 @@ public static class Programas
         {
             _instaladas = null;
             _abiertasCuando = DateTime.MinValue;
+            _generacion++;
         }
     }
 
@@ -161,11 +164,34 @@ public static class Programas
         return _instaladas = r;
     }
 
-    // Bajo Cerrojo.
+    // Bajo Cerrojo. Sin foto (o tras Refrescar) se mira ahora; una foto pasada de tiempo se
+    // renueva en segundo plano, porque mirar los procesos tarda y Objeto se pide a menudo.
     private static void AbiertasAlDia()
     {
-        if (DateTime.UtcNow - _abiertasCuando < VigenciaAbiertas) return;
-        _abiertasCuando = DateTime.UtcNow;   // antes de mirar: PuenteUnity.Instaladas vuelve aquí
+        if (_abiertasCuando == DateTime.MinValue)
+        {
+            Pon(MiraAbiertas(), _generacion);
+            return;
+        }
+        if (DateTime.UtcNow - _abiertasCuando < VigenciaAbiertas || _mirando is { IsCompleted: false }) return;
+        int generacion = _generacion;
+        _mirando = Task.Run(() =>
+        {
+            var a = MiraAbiertas();
+            lock (Cerrojo) Pon(a, generacion);
+        });
+    }
+
+    // Bajo Cerrojo; una foto de antes del último Refrescar no se pone.
+    private static void Pon((Dictionary<string, HashSet<string>>, D5Info?, LumionInfo?, List<ProyectoUnity>) a, int generacion)
+    {
+        if (generacion != _generacion) return;
+        (_abiertas, _d5, _lumion, _unity) = a;
+        _abiertasCuando = DateTime.UtcNow;
+    }
+
+    private static (Dictionary<string, HashSet<string>>, D5Info?, LumionInfo?, List<ProyectoUnity>) MiraAbiertas()
+    {
         var r = new Dictionary<string, HashSet<string>>();
         void Pon(string id, Func<IEnumerable<string>> abiertas)
         {
@@ -181,12 +207,13 @@ public static class Programas
         Pon("houdini", PuenteHoudini.Abiertas);
         Pon("revit", PuenteRevit.Abiertas);
         Pon("unreal", PuenteUnreal.Abiertas);
-        try { _unity = PuenteUnity.Abiertos(); } catch { _unity = new(); }
-        r["unity"] = _unity.Select(u => u.Version).ToHashSet();
-        _d5 = PuenteD5.Proceso();
-        r["d5"] = _d5 is { } d ? [d.Version] : [];
-        _lumion = PuenteLumion.Proceso();
-        r["lumion"] = _lumion is { } l ? [l.Version] : [];
-        _abiertas = r;
+        List<ProyectoUnity> unity;
+        try { unity = PuenteUnity.Abiertos(); } catch { unity = new(); }
+        r["unity"] = unity.Select(u => u.Version).ToHashSet();
+        var d5 = PuenteD5.Proceso();
+        r["d5"] = d5 is { } d ? [d.Version] : [];
+        var lumion = PuenteLumion.Proceso();
+        r["lumion"] = lumion is { } l ? [l.Version] : [];
+        return (r, d5, lumion, unity);
     }
 }

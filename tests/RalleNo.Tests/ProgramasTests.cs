@@ -17,6 +17,12 @@ public class ProgramasTests : IDisposable
         Directory.CreateDirectory(_raiz);
         // Sin elección automática salvo en la prueba que la mira.
         Env("VELBEREX_BETA_SIN_AUTO", "1");
+        // Ningún programa abierto de verdad: así no se miran los procesos (lento con Mono).
+        foreach (var p in new[] { "BLENDER", "CINEMA4D", "UNREAL", "SKETCHUP", "MAYA", "HOUDINI", "RHINO", "REVIT" })
+            Env("VELBEREX_BETA_" + p + "_ABIERTAS", "");
+        Env("VELBEREX_BETA_UNITY_ABIERTOS", "");
+        Env("VELBEREX_BETA_D5_ABIERTO", "0");
+        Env("VELBEREX_BETA_LUMION_ABIERTO", "0");
     }
 
     public void Dispose()
@@ -284,5 +290,100 @@ public class ProgramasTests : IDisposable
         // Sin destino o con 3ds Max se pide el .max.
         Assert.Equal("max", Acciones.FormatoSiHay(null, "X"));
         Assert.Equal("max", Acciones.FormatoSiHay(Con("3dsmax", "max"), "X"));
+        // Del catálogo del servidor sustituto: la mesa tiene gltf y fbx, la silla solo gltf.
+        Catalogo.Value.GetAwaiter().GetResult();
+        string mesa = "ric-oak-table", silla = "ric-nordic-chair";
+        Assert.Equal("fbx", Acciones.FormatoSiHay(Con("cinema4d", "fbx", "gltf"), mesa));
+        Assert.Equal("gltf", Acciones.FormatoSiHay(Con("cinema4d", "fbx", "gltf"), silla));
+        Assert.Null(Acciones.FormatoSiHay(Con("maya", "fbx"), silla));
+        Assert.Null(Acciones.FormatoSiHay(Con("lumion", "fbx"), silla));
+        Assert.Equal("glb", Acciones.FormatoSiHay(Con("d5", "glb", "gltf", "fbx"), silla));
+        Assert.Equal("glb", Acciones.FormatoSiHay(Con("sketchup", "glb"), silla));
+        Assert.Equal("gltf", Acciones.FormatoSiHay(Con("unreal", "gltf", "fbx"), mesa));
+        Assert.Equal("fbx", Acciones.FormatoSiHay(Con("unity", "fbx"), mesa));
+        Assert.Equal("gltf", Acciones.FormatoSiHay(Con("revit", "gltf"), silla));
+    }
+
+    private static readonly Lazy<Task> Catalogo = new(async () =>
+    {
+        ServidorPrueba.Asegurar();
+        await RalleNo.Catalogo.CargaCompletaAsync();
+    });
+
+    /// <summary>Blender 4.2 instalado y el sustituto abierto como destino; devuelve el proceso.</summary>
+    private async Task<Process> BlenderConectado()
+    {
+        Env("VELBEREX_BETA_BLENDER_VERSIONES", "4.2");
+        Env("VELBEREX_BETA_BLENDER_BASE", Dir("blender"));
+        Programas.Refrescar();
+        var p = ArrancaPrograma3D("blender", "4.2");
+        string id = "blender-" + p.Id;
+        await Espera(() => Task.FromResult(Conexiones.Buscar(id) != null));
+        Assert.Equal(200, (await Api("POST", "/api/destino", new { id })).Estado);
+        return p;
+    }
+
+    [Fact]
+    public async Task EnviaUnModeloAlProgramaAbiertoHastaFusionado()
+    {
+        await Catalogo.Value;
+        await ServidorPrueba.Entrar();
+        string dir = Resolver.DirModelo("MESA002", "Oak table");
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        var p = await BlenderConectado();
+        using var fin = new CancellationTokenSource(TimeSpan.FromSeconds(90));
+        var sucesos = Sucesos.Suscribir(fin.Token);
+        try
+        {
+            var (e, c) = await Api("POST", "/api/enviar", new { id = 1002, punto = new[] { 1.5, 2, 0 } });
+            Assert.True(e == 200, c.ToString());
+            var estados = new List<string>();
+            while (!estados.Contains("fusionado") && !estados.Contains("error"))
+            {
+                var s = JsonDocument.Parse(await sucesos.ReadAsync(fin.Token)).RootElement;
+                if (s.TryGetProperty("evento", out var ev) && ev.GetString() == "envio" && s.GetProperty("id").GetInt64() == 1002)
+                {
+                    estados.Add(s.GetProperty("estado").GetString());
+                    if (estados.Last() == "fusionado") Assert.Equal(1, s.GetProperty("objects").GetInt32());
+                }
+            }
+            Assert.Equal(new[] { "enviando", "enviado", "fusionado" }, estados.Distinct());
+        }
+        finally { Para(p); }
+        // El sustituto recibió el ENQUEUE con el glTF descargado y el punto.
+        string salida = p.StandardOutput.ReadToEnd();
+        Assert.Contains("ENQUEUE MESA002 " + Path.Combine(dir, "gltf", "Oak_table.gltf"), salida);
+    }
+
+    [Fact]
+    public async Task EnviarSinDestinoSoloMaxSinFormatoYLumionDan409()
+    {
+        await Catalogo.Value;
+        await ServidorPrueba.Entrar();
+        async Task<string> Enviar(long id)
+        {
+            var (e, c) = await Api("POST", "/api/enviar", new { id });
+            Assert.Equal(409, e);
+            return c.GetProperty("codigo").GetString();
+        }
+        Config.Actual.ProgramaElegido = "blender:4.2";   // elegido pero sin abrir
+        Assert.Equal("SIN_DESTINO", await Enviar(1002));
+
+        var p = await BlenderConectado();
+        try
+        {
+            Assert.Equal("SOLO_MAX", await Enviar(1004));
+            Assert.Equal("SIN_FORMATO", await Enviar(1005));
+        }
+        finally { Para(p); }
+
+        Env("VELBEREX_BETA_LUMION_VERSIONES", "2025");
+        Env("VELBEREX_BETA_LUMION_ABIERTO", "1");
+        Programas.Refrescar();
+        await Espera(() => Task.FromResult(Conexiones.Buscar("lumion-0") != null));
+        Assert.Equal(200, (await Api("POST", "/api/destino", new { id = "lumion-0" })).Estado);
+        Assert.Equal("SOLO_ARRASTRE", await Enviar(1002));
+        Env("VELBEREX_BETA_LUMION_ABIERTO", "0");
+        Programas.Refrescar();
     }
 }
