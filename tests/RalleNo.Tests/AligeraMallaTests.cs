@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 
 namespace RalleNo.Tests;
@@ -69,6 +70,53 @@ public class AligeraMallaTests
         Assert.Equal("ya estaba hecho", otra.Motivo);
         Assert.True(otra.Aligerado);
         Assert.Equal(r.Finales, otra.Finales);
+    }
+
+    [Fact]
+    public async Task ElGlbParaSketchUpLlevaLaGeometriaLigeraSoloConElAjuste()
+    {
+        await ArrastreTests.Listo();
+        var (_, r, nombre) = Acciones.Preparar(1002);
+        string dir = Resolver.DirModelo(r.Codigo, r.Titulo), ligera = Path.Combine(dir, AligeraMalla.SketchUp.Subcarpeta);
+        try
+        {
+            foreach (bool ajuste in new[] { true, false })
+            {
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+                Assert.Equal(200, (await ServidorPrueba.Api("POST", "/api/ajustes", "{\"sketchup_ligero\":" + (ajuste ? "true" : "false") + "}")).Estado);
+
+                var d = Descargas.Iniciar(r, nombre, "glb", "SketchUp", extrasSketchUp: true);
+                await d.Tarea;
+
+                Assert.True(d.Estado == "listo", d.Error);
+                Assert.True(File.Exists(Descargas.RutaPrincipal(dir, d.Principal)));
+                Assert.True(ReduceTexturas.MarcadorVigente(dir));
+                Assert.True(File.Exists(SeparaPbr.Marcador(dir)));
+                Assert.Equal(ajuste, File.Exists(Path.Combine(ligera, "lite.gltf")));
+                Assert.Equal(ajuste, AligeraMalla.MarcadorVigente(dir));
+            }
+        }
+        finally { await ServidorPrueba.Api("POST", "/api/ajustes", "{\"sketchup_ligero\":true}"); }
+    }
+
+    [Fact]
+    public async Task EnviarARevitPreparaElGltfAntesDelEnqueueYAvisaDelAvance()
+    {
+        await ArrastreTests.Listo();
+        var p = await ArrastreTests.Destino("revit", "2027");
+        using var fin = new CancellationTokenSource(TimeSpan.FromSeconds(90));
+        var sucesos = Sucesos.Suscribir(fin.Token);
+        var envio = new List<string>();
+        try
+        {
+            Acciones.Enviar(1002, "");
+            while (!envio.Any(s => s.Contains("\"estado\":\"enviado\"") || s.Contains("\"estado\":\"error\"")))
+                if (await sucesos.ReadAsync(fin.Token) is var s && s.Contains("\"evento\":\"envio\"")) envio.Add(s);
+
+            int prepara = envio.FindIndex(s => s.Contains("\"fase\":\"prepare\""));
+            Assert.InRange(prepara, 0, envio.FindIndex(s => s.Contains("\"estado\":\"enviado\"")) - 1);
+        }
+        finally { await ArrastreTests.Quita(p); }
     }
 
     [Fact]
