@@ -190,6 +190,13 @@ public static partial class Informes
             _ = Task.Run(() => ReintentarAsync("exito"));
             return new { sent = true, reference = referencia };
         }
+        catch (ErrorLocal ex) when (ex.Codigo == "SIN_CUENTA")
+        {
+            // La llave ya no vale (401): se guarda como sin cuenta, para enviarlo al volver a iniciar sesión.
+            Guarda(solicitud, "sin_cuenta");
+            Registro.Log($"Informe {id[..8]}: {ex.Message}, guardado para enviarlo al iniciar sesión");
+            return new { savedLocally = true, saved = true, reason = "sin_cuenta", reference = id };
+        }
         catch (ErrorLocal ex) when (ex.Codigo == "RED")
         {
             // Sin red: se guarda para reintentarlo cuando haya conexión.

@@ -29,7 +29,7 @@ public class InformesTests
     private static async Task<(int Estado, JsonElement Json)> Api(string metodo, string ruta, object cuerpo = null)
     {
         var (estado, respuesta) = await ApiLocal.ManejarAsync(metodo, ruta, SinQs, cuerpo == null ? null : JsonSerializer.Serialize(cuerpo));
-        return (estado, JsonSerializer.SerializeToElement(respuesta));
+        return (estado, JsonSerializer.SerializeToElement(respuesta, respuesta.GetType()));
     }
 
     [Theory]
@@ -58,6 +58,47 @@ public class InformesTests
         Assert.All(fallos, l => Assert.Contains("fichero abierto por otro proceso", l));
         Assert.Contains($"RESUMEN fallos={fallos.Length}", r.Salida);
         Assert.Equal(fallos.Length == 0 ? 0 : 1, r.Rc);
+    }
+
+    [Fact]
+    public async Task InformeConCuentaSeEnvia()
+    {
+        await ServidorPrueba.Entrar();
+        int antes = ServidorPrueba.Vistos("POST /api/plugin/report");
+        var (estado, j) = await Api("POST", "/api/informe", new { texto = "no baja el modelo", contexto = new { codigo = "SIN_FUENTE", modelo = "MVC8RJN" } });
+        Assert.Equal(200, estado);
+        Assert.True(j.GetProperty("sent").GetBoolean());
+        Assert.StartsWith("SUS-", j.GetProperty("reference").GetString());
+        Assert.Equal(antes + 1, ServidorPrueba.Vistos("POST /api/plugin/report"));
+    }
+
+    [Fact]
+    public async Task InformeSinCuentaSeGuardaYSeEnviaAlEntrar()
+    {
+        // Una llave que el servidor ya no acepta (401) y luego sin cuenta: los dos se guardan.
+        string llave = await ServidorPrueba.Entrar();
+        using (HttpClient http = new())
+        using (HttpRequestMessage req = new(HttpMethod.Delete, ServidorPrueba.Url + "/v1/sesion"))
+        {
+            req.Headers.Authorization = new("Bearer", llave);
+            (await http.SendAsync(req)).EnsureSuccessStatusCode();
+        }
+        int pendientes = Informes.Pendientes();
+        foreach (string texto in new[] { "llave caducada", "sin cuenta" })
+        {
+            var (estado, j) = await Api("POST", "/api/informe", new { texto, adjuntar_log = false });
+            Assert.Equal(200, estado);
+            Assert.True(j.GetProperty("savedLocally").GetBoolean());
+            Assert.Equal("sin_cuenta", j.GetProperty("reason").GetString());
+            Assert.False(Cuenta.Conectada);
+        }
+        Assert.Equal(pendientes + 2, Informes.Pendientes());
+
+        int antes = ServidorPrueba.Vistos("POST /api/plugin/report");
+        await ServidorPrueba.Entrar();
+        for (int i = 0; i < 100 && Informes.Pendientes() > 0; i++) await Task.Delay(100);
+        Assert.Equal(0, Informes.Pendientes());
+        Assert.True(ServidorPrueba.Vistos("POST /api/plugin/report") >= antes + 2);
     }
 
     [Fact]
