@@ -70,6 +70,13 @@ public class RemotoTests
         using var req = new HttpRequestMessage(HttpMethod.Get, ServidorPrueba.Url + "/v1/cuenta");
         req.Headers.Authorization = new("Bearer", llave);
         Assert.Equal(401, (int)(await http.SendAsync(req)).StatusCode);
+
+        // Al arrancar, la llave guardada se da por buena si el servidor la acepta.
+        string nueva = await ServidorPrueba.Entrar();
+        Cuenta.CerrarSesionLocal();
+        File.WriteAllText(Config.Ruta("cuenta.json"), "{\"key\":\"" + nueva + "\"}");
+        await Cuenta.IniciarAsync();
+        Assert.Equal((nueva, "free"), (Cuenta.Token, Cuenta.Plan));
     }
 
     [Fact]
