@@ -26,5 +26,6 @@ public class InstanciaUnicaTests
         Assert.False(fin.IsCancellationRequested);
         Assert.False(EnlaceApp.HayEntregaPendiente());
         Assert.Contains("Ya hay otra callalio abierta", File.ReadAllText(Config.Ruta("log", "app.log")));
+        fin.Cancel();   // la escucha deja de contar en Sucesos.Conexiones
     }
 }
