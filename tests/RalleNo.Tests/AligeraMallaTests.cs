@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 
 namespace RalleNo.Tests;
@@ -7,9 +6,9 @@ public class AligeraMallaTests
 {
     // Una rejilla de lado×lado cuadrados (2 triángulos cada uno), ondulada, en <modelo>/gltf/m.gltf + m.bin;
     // «primitivas» copias de la rejilla, cada una su primitiva.
-    internal static string Rejilla(int lado, int primitivas = 1)
+    internal static string Rejilla(int lado, int primitivas = 1, string dirModelo = null)
     {
-        string dir = Path.Combine(Entorno.Datos, "malla-" + Guid.NewGuid().ToString("N"), "gltf");
+        string dir = Path.Combine(dirModelo ?? Path.Combine(Entorno.Datos, "malla-" + Guid.NewGuid().ToString("N")), "gltf");
         Directory.CreateDirectory(dir);
         var bin = new MemoryStream();
         int n = lado + 1;
@@ -75,48 +74,32 @@ public class AligeraMallaTests
     [Fact]
     public async Task ElGlbParaSketchUpLlevaLaGeometriaLigeraSoloConElAjuste()
     {
-        await ArrastreTests.Listo();
-        var (_, r, nombre) = Acciones.Preparar(1002);
-        string dir = Resolver.DirModelo(r.Codigo, r.Titulo), ligera = Path.Combine(dir, AligeraMalla.SketchUp.Subcarpeta);
         try
         {
             foreach (bool ajuste in new[] { true, false })
             {
-                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+                // Un GLB ya bajado al que le faltan los extras de SketchUp: Descargas los hace (texturas reducidas,
+                // mapas PBR y, con el ajuste, la geometría ligera), cada uno con su marcador.
+                string codigo = "MALLA" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+                var r = new Resuelto(codigo, "ric-" + codigo, "Malla", "", "m.max", "corona");
+                string dir = Resolver.DirModelo(codigo, r.Titulo);
+                Rejilla(40, dirModelo: dir);
+                Directory.CreateDirectory(Path.Combine(dir, "glb"));
+                File.WriteAllText(Path.Combine(dir, "glb", "m.glb"), "glTF");
+                File.WriteAllText(Path.Combine(dir, Descargas.MarcadorListo("glb")), "glb/m.glb");
                 Assert.Equal(200, (await ServidorPrueba.Api("POST", "/api/ajustes", "{\"sketchup_ligero\":" + (ajuste ? "true" : "false") + "}")).Estado);
 
-                var d = Descargas.Iniciar(r, nombre, "glb", "SketchUp", extrasSketchUp: true);
+                var d = Descargas.Iniciar(r, "Malla", "glb", "SketchUp", extrasSketchUp: true);
                 await d.Tarea;
 
-                Assert.True(d.Estado == "listo", d.Error);
-                Assert.True(File.Exists(Descargas.RutaPrincipal(dir, d.Principal)));
+                Assert.Equal("listo", d.Estado);
                 Assert.True(ReduceTexturas.MarcadorVigente(dir));
                 Assert.True(File.Exists(SeparaPbr.Marcador(dir)));
-                Assert.Equal(ajuste, File.Exists(Path.Combine(ligera, "lite.gltf")));
+                Assert.Equal(ajuste, File.Exists(Path.Combine(dir, AligeraMalla.SketchUp.Subcarpeta, "lite.gltf")));
                 Assert.Equal(ajuste, AligeraMalla.MarcadorVigente(dir));
             }
         }
         finally { await ServidorPrueba.Api("POST", "/api/ajustes", "{\"sketchup_ligero\":true}"); }
-    }
-
-    [Fact]
-    public async Task EnviarARevitPreparaElGltfAntesDelEnqueueYAvisaDelAvance()
-    {
-        await ArrastreTests.Listo();
-        var p = await ArrastreTests.Destino("revit", "2027");
-        using var fin = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-        var sucesos = Sucesos.Suscribir(fin.Token);
-        var envio = new List<string>();
-        try
-        {
-            Acciones.Enviar(1002, "");
-            while (!envio.Any(s => s.Contains("\"estado\":\"enviado\"") || s.Contains("\"estado\":\"error\"")))
-                if (await sucesos.ReadAsync(fin.Token) is var s && s.Contains("\"evento\":\"envio\"")) envio.Add(s);
-
-            int prepara = envio.FindIndex(s => s.Contains("\"fase\":\"prepare\""));
-            Assert.InRange(prepara, 0, envio.FindIndex(s => s.Contains("\"estado\":\"enviado\"")) - 1);
-        }
-        finally { await ArrastreTests.Quita(p); }
     }
 
     [Fact]

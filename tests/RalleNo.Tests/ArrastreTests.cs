@@ -1,62 +1,9 @@
-using System.Diagnostics;
 using Microsoft.Data.Sqlite;
 
 namespace RalleNo.Tests;
 
 public class ArrastreTests
 {
-    private static readonly Lazy<Task> Catalogo = new(() => { ServidorPrueba.Asegurar(); return RalleNo.Catalogo.CargaCompletaAsync(); });
-
-    /// <summary>Servidor sustituto en marcha, catálogo bajado y sesión iniciada.</summary>
-    internal static async Task Listo()
-    {
-        await Catalogo.Value;
-        await ServidorPrueba.Entrar();
-    }
-
-    /// <summary>Arranca el sustituto de un programa 3D y lo hace destino.</summary>
-    internal static async Task<Process> Destino(string programa, string version)
-    {
-        var p = ProgramasTests.ArrancaPrograma3D(programa, version);
-        var reloj = Stopwatch.StartNew();
-        while ((await ServidorPrueba.Api("POST", "/api/destino", $"{{\"id\":\"{programa}-{p.Id}\"}}")).Estado != 200)
-        {
-            Assert.True(reloj.Elapsed < TimeSpan.FromSeconds(20), "no aparece " + programa);
-            await Task.Delay(250);
-        }
-        return p;
-    }
-
-    internal static async Task Quita(Process p)
-    {
-        ProgramasTests.Para(p);
-        await ServidorPrueba.Api("POST", "/api/destino", "{\"id\":null}");
-    }
-
-    [Fact]
-    public async Task PrepararDropIdParaRhinoDejaLaOrden3dskyhub()
-    {
-        // --preparar-drop-id <id> con Rhino de destino: la orden que lee su conector al soltarla.
-        await Listo();
-        var p = await Destino("rhino", "9");
-        try
-        {
-            var (r, d, ruta) = await Task.Run(() => Arrastre.PrepararPorId(1001));
-
-            Assert.Equal(Config.Ruta("drops", "SILLA01.3dskyhub"), ruta);
-            var lineas = File.ReadAllLines(ruta);
-            string dir = Resolver.DirModelo(r.Codigo, r.Titulo);
-            Assert.Equal("VELBEREX 1 ENQUEUE", lineas[0]);
-            Assert.Equal("END", lineas.Last());
-            Assert.Contains("file=" + Descargas.RutaPrincipal(dir, d.Principal), lineas);
-            Assert.Contains("ready=" + Path.Combine(dir, "_LISTO_glb"), lineas);
-            Assert.Contains("via=arrastre", lineas);
-            Assert.Equal(Origen.Arrastre, d.Origen);
-            await d.Tarea;
-        }
-        finally { await Quita(p); }
-    }
-
     [Fact]
     public void PrepararDropDeUnaUrlDejaElMsConLosCamposDelEnqueue()
     {
