@@ -40,6 +40,22 @@ public class ArrastreTests
     }
 
     [Fact]
+    public async Task PrepararDropIdDejaElMsDelModeloDelCatalogo()
+    {
+        // --preparar-drop-id <id>: un modelo solo para 3ds Max, contra el servidor sustituto.
+        ServidorPrueba.Asegurar();
+        await Catalogo.CargaCompletaAsync();
+        await ServidorPrueba.Entrar();
+
+        var (r, d, ruta) = await Task.Run(() => Arrastre.PrepararPorId(1004));
+        await d.Tarea;
+
+        Assert.Equal(Config.Ruta("drops", "VIEJO04.ms"), ruta);
+        Assert.Contains("\"maxfile\", @\"" + Resolver.RutaMax(r) + "\"", File.ReadAllText(ruta));
+        Assert.Equal(Origen.Arrastre, d.Origen);
+    }
+
+    [Fact]
     public void LaAutopruebaDeLaVentanaSaleConCero()
     {
         // --probar-diagnostico ventana
