@@ -350,9 +350,16 @@ public class ProgramasTests : IDisposable
             Assert.Equal(new[] { "enviando", "enviado", "fusionado" }, estados.Distinct());
         }
         finally { Para(p); }
-        // El sustituto recibió el ENQUEUE con el glTF descargado y el punto.
+        // El sustituto recibió el ENQUEUE con el glTF descargado.
         string salida = p.StandardOutput.ReadToEnd();
         Assert.Contains("ENQUEUE MESA002 " + Path.Combine(dir, "gltf", "Oak_table.gltf"), salida);
+
+        // Las pruebas de descargas toman la primera MESA002 de Descargas.Lista: esta (gltf) no se queda.
+        var campo = (string n) => typeof(Descargas).GetField(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        var tareas = (Dictionary<string, Descarga>)campo("Tareas");
+        lock (campo("Cerrojo"))
+            foreach (var k in tareas.Where(kv => kv.Value.Codigo == "MESA002").Select(kv => kv.Key).ToList()) tareas.Remove(k);
+        Directory.Delete(dir, true);
     }
 
     [Fact]
