@@ -95,7 +95,7 @@ public class CatalogoTests
         Assert.True(m.GetProperty("gratis").GetBoolean());
         Assert.Contains("gltf", m.GetProperty("formatos").EnumerateArray().Select(f => f.GetString()));
         Assert.Contains(m.GetProperty("estado").GetString(), new[] { "local", "bajando", "ninguno" });
-        Assert.True((await Get("/api/modelo/1004")).GetProperty("soloMax").GetBoolean());
+        Assert.True((bool)Consultas.Modelo(1004)["soloMax"]);   // sin /api/modelo: no lo calienta
 
         var similares = Ids(await Get("/api/modelo/1001/similares"));
         Assert.DoesNotContain(1001, similares);
