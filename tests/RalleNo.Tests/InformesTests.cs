@@ -60,10 +60,18 @@ public class InformesTests
         Assert.Equal(fallos.Length == 0 ? 0 : 1, r.Rc);
     }
 
+    /// <summary>Sesión en el servidor sustituto; la web (W) de nuevo en él: otra prueba recarga config.json sin web_base.</summary>
+    private static async Task<string> Entrar()
+    {
+        string llave = await ServidorPrueba.Entrar();
+        Config.Actual.WebBase = ServidorPrueba.Url;
+        return llave;
+    }
+
     [Fact]
     public async Task InformeConCuentaSeEnvia()
     {
-        await ServidorPrueba.Entrar();
+        await Entrar();
         int antes = ServidorPrueba.Vistos("POST /api/plugin/report");
         var (estado, j) = await Api("POST", "/api/informe", new { texto = "no baja el modelo", contexto = new { codigo = "SIN_FUENTE", modelo = "MVC8RJN" } });
         Assert.Equal(200, estado);
@@ -76,7 +84,7 @@ public class InformesTests
     public async Task InformeSinCuentaSeGuardaYSeEnviaAlEntrar()
     {
         // Una llave que el servidor ya no acepta (401) y luego sin cuenta: los dos se guardan.
-        string llave = await ServidorPrueba.Entrar();
+        string llave = await Entrar();
         using (HttpClient http = new())
         using (HttpRequestMessage req = new(HttpMethod.Delete, ServidorPrueba.Url + "/v1/sesion"))
         {
@@ -95,7 +103,7 @@ public class InformesTests
         Assert.Equal(pendientes + 2, Informes.Pendientes());
 
         int antes = ServidorPrueba.Vistos("POST /api/plugin/report");
-        await ServidorPrueba.Entrar();
+        await Entrar();
         for (int i = 0; i < 100 && Informes.Pendientes() > 0; i++) await Task.Delay(100);
         Assert.Equal(0, Informes.Pendientes());
         Assert.True(ServidorPrueba.Vistos("POST /api/plugin/report") >= antes + 2);
