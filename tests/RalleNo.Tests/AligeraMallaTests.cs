@@ -6,9 +6,9 @@ public class AligeraMallaTests
 {
     // Una rejilla de lado×lado cuadrados (2 triángulos cada uno), ondulada, en <modelo>/gltf/m.gltf + m.bin;
     // «primitivas» copias de la rejilla, cada una su primitiva.
-    internal static string Rejilla(int lado, int primitivas = 1)
+    internal static string Rejilla(int lado, int primitivas = 1, string dirModelo = null)
     {
-        string dir = Path.Combine(Entorno.Datos, "malla-" + Guid.NewGuid().ToString("N"), "gltf");
+        string dir = Path.Combine(dirModelo ?? Path.Combine(Entorno.Datos, "malla-" + Guid.NewGuid().ToString("N")), "gltf");
         Directory.CreateDirectory(dir);
         var bin = new MemoryStream();
         int n = lado + 1;
@@ -69,6 +69,37 @@ public class AligeraMallaTests
         Assert.Equal("ya estaba hecho", otra.Motivo);
         Assert.True(otra.Aligerado);
         Assert.Equal(r.Finales, otra.Finales);
+    }
+
+    [Fact]
+    public async Task ElGlbParaSketchUpLlevaLaGeometriaLigeraSoloConElAjuste()
+    {
+        try
+        {
+            foreach (bool ajuste in new[] { true, false })
+            {
+                // Un GLB ya bajado al que le faltan los extras de SketchUp: Descargas los hace (texturas reducidas,
+                // mapas PBR y, con el ajuste, la geometría ligera), cada uno con su marcador.
+                string codigo = "MALLA" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+                var r = new Resuelto(codigo, "ric-" + codigo, "Malla", "", "m.max", "corona");
+                string dir = Resolver.DirModelo(codigo, r.Titulo);
+                Rejilla(40, dirModelo: dir);
+                Directory.CreateDirectory(Path.Combine(dir, "glb"));
+                File.WriteAllText(Path.Combine(dir, "glb", "m.glb"), "glTF");
+                File.WriteAllText(Path.Combine(dir, Descargas.MarcadorListo("glb")), "glb/m.glb");
+                Assert.Equal(200, (await ServidorPrueba.Api("POST", "/api/ajustes", "{\"sketchup_ligero\":" + (ajuste ? "true" : "false") + "}")).Estado);
+
+                var d = Descargas.Iniciar(r, "Malla", "glb", "SketchUp", extrasSketchUp: true);
+                await d.Tarea;
+
+                Assert.Equal("listo", d.Estado);
+                Assert.True(ReduceTexturas.MarcadorVigente(dir));
+                Assert.True(File.Exists(SeparaPbr.Marcador(dir)));
+                Assert.Equal(ajuste, File.Exists(Path.Combine(dir, AligeraMalla.SketchUp.Subcarpeta, "lite.gltf")));
+                Assert.Equal(ajuste, AligeraMalla.MarcadorVigente(dir));
+            }
+        }
+        finally { await ServidorPrueba.Api("POST", "/api/ajustes", "{\"sketchup_ligero\":true}"); }
     }
 
     [Fact]
