@@ -37,7 +37,7 @@ public class RemotoTests
     {
         var (estado, cuerpo) = await Api("POST", "/api/descargar", "{\"id\":" + id + "}");
         Assert.True(estado == 200, cuerpo.ToString());
-        var d = Descargas.Lista().First(x => x.Codigo == codigo);
+        var d = Descargas.Lista().First(x => x.Codigo == codigo && x.Formato == "max");
         Assert.Same(d.Tarea, await Task.WhenAny(d.Tarea, Task.Delay(TimeSpan.FromSeconds(90))));
         return d;
     }
@@ -116,7 +116,7 @@ public class RemotoTests
         var (e, cuerpo) = await Api("POST", "/api/cancelar", "{\"id\":1001}");
         Assert.Equal(200, e);
         Assert.True(cuerpo.GetProperty("parado").GetBoolean());
-        var d = Descargas.Lista().First(x => x.Codigo == "SILLA01");
+        var d = Descargas.Lista().First(x => x.Codigo == "SILLA01" && x.Formato == "max");
         Assert.Same(d.Tarea, await Task.WhenAny(d.Tarea, Task.Delay(TimeSpan.FromSeconds(30))));
         Assert.Equal("cancelada", d.Estado);
         Assert.False(File.Exists(Path.Combine(dir, "_LISTO")));

@@ -23,7 +23,12 @@ public static class ServidorPrueba
     {
         lock (Cerrojo)
         {
-            if (_proceso is { HasExited: false }) return Url;
+            if (_proceso is { HasExited: false })
+            {
+                // Otra prueba pudo recargar config.json sin web_base.
+                if (Config.Actual.WebBase != Url) { Config.Actual.WebBase = Url; Config.Guardar(); }
+                return Url;
+            }
             string raiz = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             string tfm = Path.GetFileName(raiz), configuracion = Path.GetFileName(Path.GetDirectoryName(raiz));
             while (!Directory.Exists(Path.Combine(raiz, "stubs", "ServidorSustituto"))) raiz = Path.GetDirectoryName(raiz);
