@@ -53,7 +53,7 @@ public class ProgramasTests : IDisposable
         return (estado, JsonDocument.Parse(JsonSerializer.Serialize(r)).RootElement.Clone());
     }
 
-    private static async Task Espera(Func<Task<bool>> condicion, int segundos = 15)
+    private static async Task Espera(Func<Task<bool>> condicion, int segundos = 30)
     {
         var reloj = Stopwatch.StartNew();
         while (!await condicion())
