@@ -42,7 +42,7 @@ public static class Acciones {
     }
 
     /// <summary>Los ids de los activos con este RIC. Vacía si no hay RIC o falla la consulta.</summary>
-    static List<long> IdsPorRic(string? ric) {
+    internal static List<long> IdsPorRic(string? ric) {
         if (string.IsNullOrEmpty(ric)) return new();
         try { return Catalogo.Con(cx => {
             var ids = new List<long>();

@@ -12,13 +12,15 @@ namespace RalleNo;
 /// </summary>
 public static class Arrastre
 {
-    /// <summary>Interfaz antigua: el modelo por la URL pública del fichero y su nombre; siempre el .max.</summary>
+    /// <summary>Interfaz antigua: el modelo por la URL pública del fichero y su nombre; siempre el .max. El RIC que
+    /// da el índice se busca en el catálogo y sigue como PrepararPorId (plan y fuente de Acciones.Preparar).</summary>
     public static (Resuelto R, Descarga D, string Ruta) Preparar(string url, string nombre)
     {
-        var r = Resolver.Buscar(nombre, null, url, ClienteMax.Renderer);
-        if (nombre.Length == 0) nombre = Resolver.NombreLegible(r);
+        var ric = Resolver.Buscar(nombre, null, url, ClienteMax.Renderer).Ric;
+        var (idAsset, r, legible) = Acciones.Preparar(Acciones.IdsPorRic(ric).FirstOrDefault());
+        if (nombre.Length == 0) nombre = legible;
         var d = Descargas.Iniciar(r, nombre, "max", Conexiones.Destino?.Nombre, origen: Origen.Arrastre);
-        return (r, d, Deja(r, nombre, d, "max", null, r.IdAsset));
+        return (r, d, Deja(r, nombre, d, "max", null, idAsset));
     }
 
     /// <summary>Un modelo del catálogo, en el formato del destino actual (sin destino, el .max).</summary>

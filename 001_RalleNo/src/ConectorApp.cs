@@ -7,7 +7,7 @@ namespace RalleNo;
 // conectados.
 public static class ConectorApp
 {
-    static readonly Regex Linea = new(@"^\s*VERSION\s*=\s*['""]([^'""]+)['""]",
+    internal static readonly Regex Linea = new(@"^\s*VERSION\s*=\s*['""]([^'""]+)['""]",
         RegexOptions.Multiline | RegexOptions.Compiled);
 
     // Rhino y Revit: «version: x» en su manifest.yml.

@@ -10,6 +10,9 @@ public static class Marcas
 {
     private const string Cdn = "https://callalio.b-cdn.net/sidebar_svg/";
 
+    /// <summary>Dónde bajar los remotos, sin barra al final: la variable (pruebas) ocupa el lugar del CDN.</summary>
+    private static string Base => (Environment.GetEnvironmentVariable("VELBEREX_BETA_MARCAS_BASE") ?? Cdn).Trim().TrimEnd('/');
+
     public static int Alto(string marca)
         => Tabla.TryGetValue(marca, out var m) ? m.Alto : 0;
 
@@ -33,7 +36,7 @@ public static class Marcas
         {
             if (File.Exists(destino)) return destino;
             Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
-            var b = await Http.GetByteArrayAsync(m.Url);
+            var b = await Http.GetByteArrayAsync(Base + "/" + m.Url[Cdn.Length..]);
             if (b.Length < 50) return null;
             var tmp = destino + ".tmp";
             await File.WriteAllBytesAsync(tmp, b);

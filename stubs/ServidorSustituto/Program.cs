@@ -3,7 +3,7 @@
 // /api/plugin/report, /login) y la red de previews (base P: /previews/...), todo en un solo proceso que
 // escucha solo en 127.0.0.1. Sirve sus propios datos (carpeta datos/): un puñado de modelos pequeños con
 // sus ficheros (md5 y tamaños calculados de los ficheros), el catálogo SQLite construido de semilla.json,
-// los packs, las previews y las miniaturas. Su inicio de sesión es un simple sustituto: entrega una llave
+// los packs, las previews, las miniaturas y los logos de marca. Su inicio de sesión es un simple sustituto: entrega una llave
 // al azar en cuanto la app la pide, sin comprobar identidad; el plan es siempre «free».
 //
 // Uso: mono ServidorSustituto.exe [--puerto N] [--datos DIR] [--trabajo DIR] [--padre PID]

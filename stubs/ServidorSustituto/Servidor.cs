@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace ServidorSustituto;
 
-/// <summary>Las rutas de las bases S, W y P (remote-api.md §2 filas 1,3,4,5,7,8,9,10,11 y §3 P1, P2).</summary>
+/// <summary>Las rutas de las bases S, W y P (remote-api.md §2 filas 1,3,4,5,7,8,9,10,11 y §3 P1, P2) y los logos de marca (/sidebar_svg/).</summary>
 internal sealed class Servidor
 {
     public readonly Datos Datos;
@@ -34,6 +34,7 @@ internal sealed class Servidor
     private static readonly Regex RxIndice = new(@"^/previews/indice/([0-9a-f]{2})\.json$");
     private static readonly Regex RxPreview = new(@"^/previews/([0-9A-Za-z_-]+)/([0-9a-f]{8})/(\d+)\.jpg$");
     private static readonly Regex RxMini = new(@"^/mini/\d+/(\d+)\.jpg$");
+    private static readonly Regex RxMarca = new(@"^/sidebar_svg/([0-9A-Za-z_-]+)\.svg$");
 
     public Servidor(Datos datos) => Datos = datos;
 
@@ -169,6 +170,11 @@ internal sealed class Servidor
             return;
         }
         if (metodo == "GET" && (m = RxMini.Match(ruta)).Success) { Imagen(ctx, Path.Combine(Datos.Carpeta, "mini", m.Groups[1].Value + ".jpg")); return; }
+        if (metodo == "GET" && (m = RxMarca.Match(ruta)).Success)
+        {
+            Imagen(ctx, Path.Combine(Datos.Carpeta, "sidebar_svg", m.Groups[1].Value + ".svg"), "image/svg+xml");
+            return;
+        }
 
         // Lo que sigue pide la llave de una sesión.
         string? llave = ctx.Request.Headers["Authorization"] is { } a && a.StartsWith("Bearer ") ? a.Substring(7).Trim() : null;
@@ -294,9 +300,9 @@ internal sealed class Servidor
         rsp.Close();
     }
 
-    private static void Imagen(HttpListenerContext ctx, string ruta)
+    private static void Imagen(HttpListenerContext ctx, string ruta, string tipo = "image/jpeg")
     {
-        if (File.Exists(ruta)) Bytes(ctx, 200, "image/jpeg", File.ReadAllBytes(ruta));
+        if (File.Exists(ruta)) Bytes(ctx, 200, tipo, File.ReadAllBytes(ruta));
         else Json(ctx, 404, new { codigo = "NO_ENCONTRADO" });
     }
 

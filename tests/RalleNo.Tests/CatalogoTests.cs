@@ -191,6 +191,29 @@ public class CatalogoTests
     }
 
     [Fact]
+    public async Task LosLogosDeMarcaSalenDelServidorLocal()
+    {
+        string local = Servidor.Base;
+        await Listo();
+        JsonElement remota = await Get("/api/modelo/1001"), propia = await Get("/api/modelo/1002");
+        Assert.Equal((local + "/marca/3dsky", 23), (remota.GetProperty("logo").GetString(), remota.GetProperty("logoAlto").GetInt32()));
+        Assert.Equal((local + "/marca/Humano", 16), (propia.GetProperty("logo").GetString(), propia.GetProperty("logoAlto").GetInt32()));
+        Assert.Equal(JsonValueKind.Null, (await Get("/api/modelo/1003")).GetProperty("logo").ValueKind);
+
+        // El remoto se pide una vez al servidor y después sale de Datos/marcas; el local, de marcas/ junto al exe.
+        using var http = new HttpClient();
+        int vistos = ServidorPrueba.Vistos("/sidebar_svg/3dsky.svg");
+        byte[] svg = await http.GetByteArrayAsync(remota.GetProperty("logo").GetString());
+        Assert.Equal(svg, await http.GetByteArrayAsync(remota.GetProperty("logo").GetString()));
+        Assert.Equal(vistos + 1, ServidorPrueba.Vistos("/sidebar_svg/3dsky.svg"));
+        Assert.Equal(await http.GetByteArrayAsync(ServidorPrueba.Url + "/sidebar_svg/3dsky.svg"), svg);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "marcas", "humano.svg")),
+            await http.GetByteArrayAsync(propia.GetProperty("logo").GetString()));
+        using var otra = await http.GetAsync(local + "/marca/Lumenia");
+        Assert.Equal(404, (int)otra.StatusCode);
+    }
+
+    [Fact]
     public async Task AjustesValidaTodoAntesDeAplicarYUsaLaCarpetaNueva()
     {
         var ajustes = Config.Actual.Ajustes;

@@ -220,6 +220,21 @@ public class ProgramasTests : IDisposable
     }
 
     [Fact]
+    public async Task ElInitUnrealDelUsuarioNoEsElConector()
+    {
+        var (programa, version, destino) = InstalacionesFalsas().Single(x => x.Programa == "unreal");
+        Directory.CreateDirectory(Path.GetDirectoryName(destino));
+        File.WriteAllText(destino, "import unreal\nunreal.log('mio')\n");
+        byte[] propio = File.ReadAllBytes(destino);
+        RefrescaConectores.Ejecutar();
+        Assert.Equal(propio, File.ReadAllBytes(destino));
+        var fila = Programas.Objeto([]).First(p => (string)p["id"] == programa)["versiones"] as List<Dictionary<string, object>>;
+        Assert.Equal(false, fila.First(v => (string)v["version"] == version)["conector"]);
+        Assert.Equal(200, (await Api("POST", "/api/conectores/instalar", new { programa, version, activo = false })).Estado);
+        Assert.Equal(propio, File.ReadAllBytes(destino));
+    }
+
+    [Fact]
     public void MotorInstalarDespliegaElMotorDe3dsMaxConSuVersion()
     {
         Motor.Instalar();

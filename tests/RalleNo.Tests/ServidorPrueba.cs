@@ -7,7 +7,7 @@ namespace RalleNo.Tests;
 /// <summary>
 /// El servidor sustituto (stubs/ServidorSustituto) para todas las pruebas: <see cref="Asegurar"/> lo arranca una
 /// vez por proceso de pruebas desde su salida de build, en un puerto libre de 127.0.0.1, apunta la app a él
-/// (VELBEREX_BETA_SERVIDOR, VELBEREX_BETA_PREVIEWS_BASE, web_base) y lo para al salir. <see cref="Orden"/> le
+/// (VELBEREX_BETA_SERVIDOR, VELBEREX_BETA_PREVIEWS_BASE, VELBEREX_BETA_MARCAS_BASE, web_base) y lo para al salir. <see cref="Orden"/> le
 /// manda una orden de prueba (fallos forzados, recuento de peticiones, versión del catálogo: Servidor.Orden).
 /// </summary>
 public static class ServidorPrueba
@@ -56,6 +56,7 @@ public static class ServidorPrueba
                 http.GetStringAsync(Url + "/v1/estado").GetAwaiter().GetResult();
             Environment.SetEnvironmentVariable("VELBEREX_BETA_SERVIDOR", Url);
             Environment.SetEnvironmentVariable("VELBEREX_BETA_PREVIEWS_BASE", Url + "/previews");
+            Environment.SetEnvironmentVariable("VELBEREX_BETA_MARCAS_BASE", Url + "/sidebar_svg");
             Config.Actual.WebBase = Url;
             Config.Guardar();
             return Url;
