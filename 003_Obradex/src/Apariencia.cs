@@ -76,18 +76,19 @@ namespace Obradex
                 {
                     AppearanceAssetElement aa;
                     AppearanceAssetElement doc2 = PartidaDoc(doc);
+                    // Revit rechaza un nombre que ya lleva otra apariencia: se numera como los materiales.
+                    string libre = nombre; int k = 2;
+                    while (AppearanceAssetElement.GetAppearanceAssetElementByName(doc, libre) != null) libre = nombre + " (" + k++ + ")";
                     if (doc2 != null)
                     {
-                        // The duplicate takes the material's name; Revit may reject a name already
-                        // used by another appearance element, and that error reaches the catch
-                        // below.
-                        aa = doc2.Duplicate(nombre);
+                        // The duplicate takes the material's name, or the first free numbered form.
+                        aa = doc2.Duplicate(libre);
                     }
                     else
                     {
                         Asset genericoLib = PartidaLibreria(app);
                         if (genericoLib == null) throw new InvalidOperationException("no hay ningun recurso de aspecto de partida");
-                        aa = AppearanceAssetElement.Create(doc, nombre, genericoLib);
+                        aa = AppearanceAssetElement.Create(doc, libre, genericoLib);
                     }
                     // The link is made before editing so the material already points at the new
                     // asset when the edit scope commits.

@@ -175,8 +175,14 @@ namespace Autodesk.Revit.DB
 
         public AppearanceAssetElement Duplicate(string nombre) => Create(Document, nombre, Recurso);
 
+        /// <summary>Como Revit, rechaza un nombre que ya lleva otra apariencia del documento.</summary>
         public static AppearanceAssetElement Create(Document doc, string nombre, Asset recurso) =>
-            doc.Agrega(new AppearanceAssetElement { Name = nombre, Recurso = recurso.Copia(nombre) });
+            GetAppearanceAssetElementByName(doc, nombre) != null
+                ? throw new ArgumentException("El nombre ya lo usa otra apariencia: " + nombre)
+                : doc.Agrega(new AppearanceAssetElement { Name = nombre, Recurso = recurso.Copia(nombre) });
+
+        public static AppearanceAssetElement GetAppearanceAssetElementByName(Document doc, string nombre) =>
+            doc.Elementos.OfType<AppearanceAssetElement>().FirstOrDefault(e => e.Name == nombre);
     }
 
     public class GeometryObject { }

@@ -68,6 +68,19 @@ namespace Obradex.Tests
         }
 
         [Fact]
+        public void Importa_DaSuAparienciaAunqueOtraLleveYaSuNombre()
+        {
+            var app = Entorno.Revit();
+            var doc = app.ActiveUIDocument.Document;
+            // La apariencia que dejó un material ya borrado, con el nombre que toma el nuevo.
+            AppearanceAssetElement.Create(doc, "3dskyhub Silla - Tela", app.Application.GetAssets(AssetType.Appearance)[0]);
+            Importa(app, "78", Silla());
+            var aspecto = (AppearanceAssetElement)doc.GetElement(Entorno.De<Material>(doc)[0].AppearanceAssetId);
+            Assert.Equal("3dskyhub Silla - Tela (2)", aspecto.Name);
+            Assert.Equal(255, ((AssetPropertyDoubleArray4d)aspecto.GetRenderingAsset().FindByName("generic_diffuse")).GetValueAsColor().Red);
+        }
+
+        [Fact]
         public void Importa_LaSegundaVezReusaElTipoPorSuMarca()
         {
             var app = Entorno.Revit();
