@@ -348,7 +348,7 @@ public static class DescargaCliente
                             // Servidor saturado: reintenta honrando el Retry-After que traiga.
                             var body = await rsp.Content.ReadAsStringAsync(ct);
                             var e = ServidorRemoto.Traducir(rsp, body);
-                            if (++intento > MaxReintentos)
+                            if (intento > MaxReintentos)
                                 throw new ErrorDescarga("CUOTA",
                                     "The download server is busy or out of quota; try again in a few minutes");
                             await Task.Delay(e.Espera is { } w ? Limita(w, 60) : Espera(intento - 1), ct);
@@ -428,15 +428,16 @@ public static class DescargaCliente
                     Registro.Log($"Descarga: {ruta} falló transitorio ({e.Message}), reintento {intento} en {pausa.TotalSeconds:0.#} s");
                     await Task.Delay(pausa, ct);
                 }
-                catch (EnlaceCaducado)
+                catch (EnlaceCaducado e)
                 {
-                    if (intento <= MaxReintentos * 3)
+                    // Si otro hilo ya renovó, se prueba con sus enlaces; si no, se renuevan ahora.
+                    if (s.Generacion != e.Generacion && intento <= MaxReintentos * 3)
                     {
                         Registro.Log($"Descarga: {ruta} dio 403 aun renovando en {s.Generacion}, vuelvo a mirar y espero {intento} s");
                         await Task.Delay(TimeSpan.FromSeconds(intento), ct);
                         continue;
                     }
-                    await s.RenovarAsync(s.Generacion, ct);
+                    await s.RenovarAsync(e.Generacion, ct);
                 }
                 catch (FicheroNoEncontrado e) when (intento <= MaxReintentos * 3)
                 {

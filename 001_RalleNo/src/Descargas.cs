@@ -205,7 +205,8 @@ public static class Descargas
         try
         {
             string gltf = RutaGltfDeGlb(dir, glbRel);
-            ReduceTexturas.Resultado tex = ReduceTexturas.Reducir(gltf, m => Registro.Log("glb " + d.Codigo + ": " + m), ct); Registro.Log("glb " + d.Codigo + $": texturas para SketchUp (modelo ya preparado): {tex.Reducidas} reducidas ({tex.MpAntes:F1} -> {tex.MpDespues:F1} Mpx), {tex.Existentes} ya estaban, {tex.Pequenas} no lo necesitan, {tex.Fallidas} fallidas, {tex.Saltadas} saltadas, {tex.Ms} ms");
+            try { ReduceTexturas.Resultado tex = ReduceTexturas.Reducir(gltf, m => Registro.Log("glb " + d.Codigo + ": " + m), ct); Registro.Log("glb " + d.Codigo + $": texturas para SketchUp (modelo ya preparado): {tex.Reducidas} reducidas ({tex.MpAntes:F1} -> {tex.MpDespues:F1} Mpx), {tex.Existentes} ya estaban, {tex.Pequenas} no lo necesitan, {tex.Fallidas} fallidas, {tex.Saltadas} saltadas, {tex.Ms} ms"); }
+            catch (Exception e) when (e is not OperationCanceledException) { Registro.Log("glb " + d.Codigo + ": texturas para SketchUp no hechas: " + e.Message.ReplaceLineEndings(" ")); }
             SeparaPbr.Resultado pbr = SeparaPbr.Separar(gltf, m => Registro.Log("glb " + d.Codigo + ": " + m), ct);
             Registro.Log("glb " + d.Codigo + $": mapas PBR (modelo ya preparado): {pbr.Hechos} hechos, {pbr.Existentes} ya estaban, {pbr.Fallidos} fallidos, {pbr.Saltadas} saltadas, {pbr.Ms} ms");
         }

@@ -38,7 +38,6 @@ public static class EmpaquetaGlb
         if (!File.Exists(gltf)) throw new FileNotFoundException("No existe el .gltf", gltf);
 
         var dir = Path.GetDirectoryName(Path.GetFullPath(gltf))!;
-        var padre = Path.GetDirectoryName(dir) ?? dir;
 
         // El .gltf entero como arbol mutable: se reescriben buffers e imagenes y todo
         // lo demas (escenas, nodos, materiales, animaciones, extensiones) se lleva intacto.
@@ -78,7 +77,7 @@ public static class EmpaquetaGlb
                 else
                 {
                     var ruta = Resuelve(dir, uri);
-                    if (!EstaDentro(ruta, padre)) throw new InvalidDataException($"buffers[{i}]: la ruta «{uri}» queda fuera de la carpeta del modelo");
+                    if (!EstaDentro(ruta, dir)) throw new InvalidDataException($"buffers[{i}]: la ruta «{uri}» queda fuera de la carpeta del modelo");
                     if (!File.Exists(ruta)) throw new FileNotFoundException($"Falta el buffer {i} del .gltf: {uri}", ruta);
                     var len = new FileInfo(ruta).Length;
                     var aMeter = bytes >= 0 ? bytes : len;
@@ -141,7 +140,7 @@ public static class EmpaquetaGlb
                     else
                     {
                         var ruta = Resuelve(dir, uri);
-                        if (!EstaDentro(ruta, padre)) log($"images[{i}]: «{uri}» queda fuera de la carpeta del modelo; se pone un PNG blanco");
+                        if (!EstaDentro(ruta, dir)) log($"images[{i}]: «{uri}» queda fuera de la carpeta del modelo; se pone un PNG blanco");
                         else if (!File.Exists(ruta)) log($"images[{i}]: falta {uri}; se pone un PNG blanco");
                         else
                         {

@@ -197,8 +197,9 @@ public static class EnlaceApp
             var raiz = $@"Software\Classes\{clave}";
 
             using (var miraSi = Microsoft.Win32.Registry.CurrentUser.OpenSubKey($@"{raiz}\shell\open\command"))
+            using (var miraRaiz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(raiz))
                 if (miraSi?.GetValue("") as string == Orden(exe)
-                    && Microsoft.Win32.Registry.CurrentUser.OpenSubKey(raiz)?.GetValue("URL Protocol") is not null)
+                    && miraRaiz?.GetValue("URL Protocol") is not null)
                     return;
 
             using var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(raiz)!;

@@ -65,10 +65,10 @@ public static class Fuentes
         }
         if (clave == _clave) return;
 
+        _clave = clave;   // Cargar la borra si la lectura falla, para leer otra vez en la próxima consulta
         var antiguos = new HashSet<string>();
         _formatos = Cargar(antiguos);
         _antiguos = antiguos;
-        _clave = clave;
     }
 
     /// <summary>
@@ -160,6 +160,7 @@ public static class Fuentes
         catch (Exception x)
         {
             Registro.Log("Fuentes: " + x.Message);
+            _clave = "";
         }
         return m;
     }

@@ -121,7 +121,9 @@ public static class Packs
     private static readonly System.Text.RegularExpressions.Regex Plural2
         = new(@"ies$", System.Text.RegularExpressions.RegexOptions.Compiled);
     private static readonly System.Text.RegularExpressions.Regex Plural3
-        = new(@"s$", System.Text.RegularExpressions.RegexOptions.Compiled);
+        = new(@"(?<!s)s$", System.Text.RegularExpressions.RegexOptions.Compiled);
+    private static readonly System.Text.RegularExpressions.Regex NumeroDelante
+        = new(@"^\d+[.\s]+", System.Text.RegularExpressions.RegexOptions.Compiled);
     private static readonly System.Text.RegularExpressions.Regex Separadores
         = new(@"[_&/\-]+", System.Text.RegularExpressions.RegexOptions.Compiled);
     private static readonly System.Text.RegularExpressions.Regex Espacios
@@ -157,7 +159,7 @@ public static class Packs
         ["kitchen"] = "Kitchen",
         ["bathroom"] = "Bathroom",
         ["decoration"] = "Decoration", ["decor"] = "Decoration",
-        ["accesories"] = "Decoration", ["accessories"] = "Decoration",
+        ["accesories"] = "Decoration", ["accessories"] = "Decoration", ["accesory"] = "Decoration", ["accessory"] = "Decoration",
         ["architecture"] = "Architecture", ["facade"] = "Architecture", ["building"] = "Architecture",
     };
 
@@ -186,7 +188,7 @@ public static class Packs
                                         .Where(c => !SinInformacion.IsMatch(c))
                                         .ToList();
 
-        var ultimaLimpia = carpetas.Select(Limpia).ToList();
+        var ultimaLimpia = carpetas.Select(c => NumeroDelante.Replace(Limpia(c), "")).ToList();
         var palabrasCarpetas = carpetas.SelectMany(Palabras).ToHashSet();
         var palabrasNombre = Palabras(nombre).ToHashSet();
 

@@ -156,6 +156,7 @@ public static class Resolver
                 return Path.Combine(raiz, cached);
 
             string nombre = null;
+            bool leida = false;
             try
             {
                 // Carpeta actual, y si no, cualquiera acabada en "_<CODIGO>"
@@ -166,6 +167,7 @@ public static class Resolver
                     nombre = Directory.EnumerateDirectories(raiz, "*_" + codigo)
                         .Select(Path.GetFileName)
                         .FirstOrDefault(n => CodigoDeCarpeta(n) == codigo);
+                leida = true;
             }
             catch { /* raíz inaccesible: sin caché, el llamador verá el fallo */ }
 
@@ -175,7 +177,7 @@ public static class Resolver
                 if (titulo == null) return Path.Combine(raiz, codigo);
                 nombre = NombreCarpeta(codigo, titulo, raiz);   // carpeta nueva: nombre legible
             }
-            _carpetas[codigo] = nombre;
+            if (leida) _carpetas[codigo] = nombre;
             return Path.Combine(raiz, nombre);
         }
     }
@@ -431,11 +433,11 @@ public static class Resolver
                 if (!el.TryGetProperty("bytes", out var pb) || pb.ValueKind != JsonValueKind.Number) continue;
                 long bytes = pb.GetInt64();
                 if (bytes <= 0) continue;
-                // Sin coincidencia de motor me quedo con la mayor.
-                if (porDefecto == null || bytes > porDefecto) porDefecto = bytes;
+                // Sin coincidencia de motor, el primero (el que sirve Elegir).
+                porDefecto ??= bytes;
                 string eng = el.TryGetProperty("engine", out var pe) && pe.ValueKind == JsonValueKind.String
                     ? Normaliza(pe.GetString() ?? "") : "";
-                if (deseado.Length > 0 && eng == deseado) delMotor = bytes;
+                if (deseado.Length > 0 && eng == deseado) delMotor ??= bytes;
             }
             return delMotor ?? porDefecto;
         }

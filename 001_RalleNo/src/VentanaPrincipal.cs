@@ -251,6 +251,9 @@ public sealed class VentanaPrincipal : Form
     {
         try
         {
+            // Solo atiende a la plataforma y al servidor local; cualquier otra página se ignora.
+            if (!Uri.TryCreate(e.Source, UriKind.Absolute, out var de) || !ServidorLocal.OrigenPermitido(de.GetLeftPart(UriPartial.Authority)))
+                return;
             using var doc = JsonDocument.Parse(e.WebMessageAsJson);
             if (doc.RootElement.ValueKind != JsonValueKind.Object) return;
             // El conector: la página avisa de que el modelo se suelta sobre el conector.

@@ -127,7 +127,9 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
-        public CoreWebView2WebMessageReceivedEventArgs(string json) => WebMessageAsJson = json;
+        public CoreWebView2WebMessageReceivedEventArgs(string json, string source) { WebMessageAsJson = json; Source = source; }
         public string WebMessageAsJson { get; }
+        /// <summary>La dirección del documento que mandó el mensaje.</summary>
+        public string Source { get; }
     }
 }

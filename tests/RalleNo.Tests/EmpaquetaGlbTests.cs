@@ -14,12 +14,15 @@ public class EmpaquetaGlbTests
         File.WriteAllBytes(Path.Combine(dir, "m.bin"), bin);
         byte[] jpg = { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
         File.WriteAllBytes(Path.Combine(dir, "t.jpg"), jpg);
+        // Una imagen en una carpeta hermana queda fuera de la del modelo.
+        Directory.CreateDirectory(Path.Combine(dir, "..", "otra"));
+        File.WriteAllBytes(Path.Combine(dir, "..", "otra", "t.jpg"), jpg);
         string gltf = Path.Combine(dir, "m.gltf");
         File.WriteAllText(gltf, """
             {"asset":{"version":"2.0"},
              "buffers":[{"uri":"m.bin","byteLength":10}],
              "bufferViews":[{"buffer":0,"byteOffset":2,"byteLength":8}],
-             "images":[{"uri":"t.jpg"},{"uri":"falta.png"}]}
+             "images":[{"uri":"t.jpg"},{"uri":"falta.png"},{"uri":"../otra/t.jpg"}]}
             """);
         string glb = Path.Combine(dir, "m.glb");
 
@@ -39,14 +42,15 @@ public class EmpaquetaGlbTests
         // La vista del buffer sigue apuntando a sus mismos bytes dentro del BIN.
         var v0 = vistas[0];
         Assert.Equal(bin.Skip(2).ToArray(), b.Skip(binIni + v0.GetProperty("byteOffset").GetInt32()).Take(8).ToArray());
-        // La imagen presente va entera; la que falta pasa a PNG.
+        // La imagen presente va entera; la que falta y la de fuera pasan a PNG.
         var imgs = raiz.GetProperty("images");
         var vi = vistas[imgs[0].GetProperty("bufferView").GetInt32()];
         Assert.Equal(jpg, b.Skip(binIni + vi.GetProperty("byteOffset").GetInt32()).Take(vi.GetProperty("byteLength").GetInt32()).ToArray());
         Assert.Equal("image/jpeg", imgs[0].GetProperty("mimeType").GetString());
         Assert.Equal("image/png", imgs[1].GetProperty("mimeType").GetString());
-        Assert.Equal(2, r.Imagenes);
-        Assert.Equal(1, r.Sustituidas);
+        Assert.Equal("image/png", imgs[2].GetProperty("mimeType").GetString());
+        Assert.Equal(3, r.Imagenes);
+        Assert.Equal(2, r.Sustituidas);
     }
 
     [Fact]

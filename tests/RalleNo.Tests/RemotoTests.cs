@@ -185,6 +185,9 @@ public class RemotoTests
         var packs = cuerpo.GetProperty("packs").EnumerateArray().ToList();
         Assert.Equal(new[] { "nordic-living", "lighting-pro" }, packs.Select(p => p.GetProperty("id").GetString()));
         Assert.Equal(ServidorPrueba.Url + "/packs/nordic-living", packs[0].GetProperty("url").GetString());
+        // Una carpeta con número delante («1_Tables») es la categoría exacta del pack.
+        var paraRuta = JsonSerializer.SerializeToElement(await Packs.ParaModeloAsync("furniture/1_Tables/lamp.max"));
+        Assert.Equal(new[] { "nordic-living", "lighting-pro" }, paraRuta.EnumerateArray().Select(p => p.GetProperty("id").GetString()));
     }
 
     [Fact]
@@ -232,6 +235,7 @@ public class RemotoTests
     [Theory]
     [InlineData("md5mal MESA002 1")]                            // md5 que no cuadra: enlaces nuevos y se baja otra vez
     [InlineData("fallo /ficheros/MESA002/max/ 404 1")]           // 404 de un fichero: se renuevan los enlaces una vez
+    [InlineData("fallo /ficheros/MESA002/max/ 403 1")]           // 403 de un fichero (enlace caducado): se renuevan los enlaces
     [InlineData("fallo /v1/modelo/1002/enlaces 429 1 CUOTA")]    // servidor ocupado: se reintenta
     [InlineData("fallo /v1/modelo/1002/enlaces 0 1")]            // conexión cortada (Estado 0): se reintenta
     public async Task LaDescargaSeRecuperaDe(string fallo)
