@@ -65,7 +65,7 @@ namespace Obradex
             string nombre = rm.Name;
 
             // Nothing sets this, so a successful call always returns false.
-            bool conLucero = false;
+            bool conTextura = false;
             using (Transaction t = new Transaction(doc, "3dskyhub: appearance"))
             {
                 // Failure-handling options must be set before Start to take effect on this
@@ -75,14 +75,14 @@ namespace Obradex
                 try
                 {
                     AppearanceAssetElement aa;
-                    AppearanceAssetElement doc2 = PartidaDoc(doc);
+                    AppearanceAssetElement partida = PartidaDoc(doc);
                     // Revit rechaza un nombre que ya lleva otra apariencia: se numera como los materiales.
                     string libre = nombre; int k = 2;
                     while (AppearanceAssetElement.GetAppearanceAssetElementByName(doc, libre) != null) libre = nombre + " (" + k++ + ")";
-                    if (doc2 != null)
+                    if (partida != null)
                     {
                         // The duplicate takes the material's name, or the first free numbered form.
-                        aa = doc2.Duplicate(libre);
+                        aa = partida.Duplicate(libre);
                     }
                     else
                     {
@@ -117,10 +117,9 @@ namespace Obradex
                         se.Commit(true);
                     }
 
-                    TransactionStatus estado = t.Commit();
-                    if (estado != TransactionStatus.Committed)
+                    if (t.Commit() != TransactionStatus.Committed)
                         throw new InvalidOperationException("transaccion de aspecto rechazada");
-                    return conLucero;
+                    return conTextura;
                 }
                 catch (Exception)
                 {

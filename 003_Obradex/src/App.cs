@@ -1,13 +1,5 @@
 using System;
-using System.Collections.Concurrent;
-using System.IO;
-using System.Drawing.Drawing2D;
-using System.Net.Sockets;
-using System.Text.Json;
 using System.Threading;
-using System.Windows.Forms;
-using Autodesk.Revit.Attributes;
-using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
 namespace Obradex

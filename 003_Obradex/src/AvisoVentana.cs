@@ -27,7 +27,7 @@ namespace Obradex
             {
                 CreateParams cp = base.CreateParams;
                 // NOACTIVATE keeps focus in Revit; TOOLWINDOW keeps it out of Alt+Tab.
-                cp.ExStyle |= (int)(WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
+                cp.ExStyle |= WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW;
                 return cp;
             }
         }

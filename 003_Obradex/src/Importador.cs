@@ -15,7 +15,6 @@ using System.IO;
 using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Events;
 
 namespace Obradex
 {
@@ -83,10 +82,10 @@ namespace Obradex
         }
 
         /// <summary>Examina y coloca. Devuelve el balance parcial.</summary>
-        public static Resultado Importa(UIApplication app, Orden e, Action<double> progreso)
+        public static Resultado Importa(UIApplication app, Orden orden, Action<double> progreso)
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            string file = e.Get("file");
+            string file = orden.Get("file");
             if (!File.Exists(file)) throw new AvisoError("File not found: " + Path.GetFileName(file));
 
             UIDocument uidoc = app.ActiveUIDocument;
@@ -98,20 +97,18 @@ namespace Obradex
             XYZ destino = Destino(uidoc, doc, view);
 
             // El nombre que usa el proyecto para este modelo.
-            string nombre = NombreLimpio(e.Get("name"));
+            string nombre = NombreLimpio(orden.Get("name"));
             // Fallbacks run in order: catalogue name, then file name, then the catalogue id, so
             // the name is never empty unless the id is.
             if (nombre.Length == 0) nombre = NombreLimpio(Path.GetFileNameWithoutExtension(file));
-            if (nombre.Length == 0) nombre = e.Id;
+            if (nombre.Length == 0) nombre = orden.Id;
 
             // Clave con la que se reconoce el tipo ya creado para este modelo.
-            string userMark = "3dskyhub:" + e.Id;
-
-            e.Get("assetdir");
+            string userMark = "3dskyhub:" + orden.Id;
 
             // The id is made filename-safe here because it becomes a folder name under the data
             // directory.
-            string grupo = Path.Combine(Registro.DatosPrincipal(), "cache_revit", Limpia(e.Id));
+            string grupo = Path.Combine(Registro.DatosPrincipal(), "cache_revit", Limpia(orden.Id));
             progreso(2);
 
             // Antes de abrir una transacción: la lectura del archivo es la
@@ -126,13 +123,13 @@ namespace Obradex
             progreso(25);
 
             Resultado r = new Resultado();
-            var catId = Categoria(doc, e.Get("category"));
+            var catId = Categoria(doc, orden.Get("category"));
             // Passed on for building geometry; edges shorter than this tolerance are not accepted
             // as curves by Revit.
             double tol = app.Application.ShortCurveTolerance;
 
             // Recoge los fallos de las transacciones sin mostrar cuadros.
-            var files = new SinDialogos();
+            var sin = new SinDialogos();
 
             // The group bundles the materials, type and placement transactions into one undo step
             // named after the model.
@@ -152,16 +149,16 @@ namespace Obradex
                         // The type name is chosen before materials are created so it is checked
                         // against the types that exist now.
                         string nombreTipo = NombreTipo(doc, nombre);
-                        mats = Materiales.Crea(app, doc, mod, e.Id, nombre, files, r, progreso);
+                        mats = Materiales.Crea(app, doc, mod, orden.Id, nombre, sin, r, progreso);
                         progreso(40);
-                        tipo = Geometria.CreaTipo(doc, mod, catId, nombreTipo, userMark, mats, tol, files, progreso);
+                        tipo = Geometria.CreaTipo(doc, mod, catId, nombreTipo, userMark, mats, tol, sin, progreso);
                     }
 
                     progreso(92);
                     Element colocado;
                     using (Transaction txp = new Transaction(doc, "3dskyhub: place"))
                     {
-                        Opciones(txp, files);
+                        Opciones(txp, sin);
                         txp.Start();
                         DirectShape ds = DirectShape.CreateElementInstance(
                             doc, tipo.Id, catId, Geometria.DefNombre(userMark),
@@ -170,7 +167,7 @@ namespace Obradex
                         // This application id is what the status count in Programa filters on;
                         // changing it hides earlier imports from that count.
                         ds.ApplicationId = Programa.IdApp;
-                        ds.ApplicationDataId = e.Id;
+                        ds.ApplicationDataId = orden.Id;
                         // A rejected instance name is ignored; the instance is still placed and
                         // selected.
                         try { ds.Name = nombre; } catch { }
@@ -182,7 +179,7 @@ namespace Obradex
                         // rollback, so the status is checked and the first failure text is
                         // reported.
                         if (txp.Commit() != TransactionStatus.Committed)
-                            throw new AvisoError("Revit could not place the model" + (files.Motivo.Length > 0 ? ": " + files.Motivo : "."));
+                            throw new AvisoError("Revit could not place the model" + (sin.Motivo.Length > 0 ? ": " + sin.Motivo : "."));
                     }
                     // Assimilate merges the inner transactions into a single undo entry.
                     grupoTx.Assimilate();

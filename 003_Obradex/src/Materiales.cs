@@ -9,11 +9,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Events;
 using Color = Autodesk.Revit.DB.Color;
 
 namespace Obradex
@@ -144,8 +141,7 @@ namespace Obradex
 
         public static Color ColorMedio(GMaterial g)
         {
-            double r = g.R, gg = g.G, b = g.B;
-            int ir = Byte(r), ig = Byte(gg), ib = Byte(b);
+            int ir = Byte(g.R), ig = Byte(g.G), ib = Byte(g.B);
             if (g.Textura != null)
             {
                 try

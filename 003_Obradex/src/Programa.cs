@@ -1,15 +1,8 @@
 // Estado del documento abierto que el plugin pasa al lanzador.
 
 using System;
-using System.Security.Cryptography;
-
-using WinFormsApp = System.Windows.Forms.Application;
-using MediaImage = System.Drawing.Image;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Events;
-using Autodesk.Revit.UI.Selection;
 
 namespace Obradex
 {
@@ -40,8 +33,8 @@ namespace Obradex
                 // The handle is read only once and then kept.
                 if (Ventana == IntPtr.Zero) Ventana = app.MainWindowHandle;
                 UIDocument u = app.ActiveUIDocument;
-                Document dx = u == null ? null : u.Document;
-                if (dx == null)
+                Document doc = u == null ? null : u.Document;
+                if (doc == null)
                 {
                     // With no document open, everything is reset so the launcher does not show a
                     // stale project.
@@ -49,13 +42,13 @@ namespace Obradex
                     RectVista = System.Drawing.Rectangle.Empty;
                     return;
                 }
-                Proyecto = Registro.Limpia(dx.Title ?? "");
-                View vw = dx.ActiveView;
+                Proyecto = Registro.Limpia(doc.Title ?? "");
+                View vw = doc.ActiveView;
                 Vista = vw == null ? "" : vw.ViewType.ToString();
                 int n = 0;
                 // Counts every placed instance with this add-in's application id, including copies
                 // made in Revit.
-                foreach (Element e in new FilteredElementCollector(dx).OfClass(typeof(DirectShape)))
+                foreach (Element e in new FilteredElementCollector(doc).OfClass(typeof(DirectShape)))
                 {
                     DirectShape d = e as DirectShape;
                     if (d != null && d.ApplicationId == IdApp) n++;
