@@ -12,9 +12,9 @@ public static class Abrir {
     /// <summary>¿Esta dirección se puede abrir en el navegador? Solo las https de la web propia
     /// (con o sin www) o las que empiezan por la web base configurada.</summary>
     public static bool UrlPermitida(string url) {
-        if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(url, UriKind.Absolute, out Uri? la)) return false;
-        if (la.Scheme == Uri.UriSchemeHttps && (la.Host.Equals("callalio.com", StringComparison.OrdinalIgnoreCase)
-            || la.Host.Equals("www.callalio.com", StringComparison.OrdinalIgnoreCase))) return true;
+        if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(url, UriKind.Absolute, out Uri? uri)) return false;
+        if (uri.Scheme == Uri.UriSchemeHttps && (uri.Host.Equals("callalio.com", StringComparison.OrdinalIgnoreCase)
+            || uri.Host.Equals("www.callalio.com", StringComparison.OrdinalIgnoreCase))) return true;
         return url.StartsWith(Config.Actual.WebBase.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase);
     }
 

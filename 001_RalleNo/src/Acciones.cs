@@ -149,7 +149,7 @@ public static class Acciones {
     public static bool ExtrasSketchUp(Conexion? destino) => destino?.Programa == "sketchup";
 
     public static void Descargar(long id, string? origen = null) {
-        (long asId, Resuelto r, string nombre) = Preparar(id);
+        (_, Resuelto r, string nombre) = Preparar(id);
         Conexion? destino = Conexiones.Destino;   // el formato se elige para el destino actual
         string formato = FormatoSiHay(destino, r.Ric) ?? "max";   // sin formato para el destino: el .max
         Registro.Log($"/api/descargar {id} -> {r.Codigo} ({r.Archivo}) [{formato}]");
@@ -161,7 +161,7 @@ public static class Acciones {
         if (Conexiones.Destino?.Programa == "lumion") {
             throw new ErrorLocal(409, "SOLO_ARRASTRE", "Drag the thumbnail onto the Lumion window");
         }
-        (long asId, Resuelto r, string nombre) = Preparar(id);
+        (_, Resuelto r, string nombre) = Preparar(id);
         Conexion destino = Conexiones.Destino ?? throw new ErrorLocal(409, "SIN_DESTINO", "No 3D software is connected");
         string formato = FormatoPara(destino, r.Ric);
         ComprobarVersionMax(r, destino);
@@ -356,7 +356,7 @@ public static class Acciones {
                     double tiempo = last.TryGetProperty("msTotal", out JsonElement tt) && tt.ValueKind == JsonValueKind.Number ? Math.Round(tt.GetDouble() / 1000.0, 1) : 0;
                     string perr = last.TryGetProperty("error", out JsonElement er) && er.ValueKind == JsonValueKind.String ? (er.GetString() ?? "") : "";
                     (string programa, string software) = Info(donde[i]);
-                    Sucesos.Emitir(new { evento = "envio", id, estado = ok ? "fusionado" : "error", objects, missing, tiempo = tiempo, msg = perr, programa, software });
+                    Sucesos.Emitir(new { evento = "envio", id, estado = ok ? "fusionado" : "error", objects, missing, tiempo, msg = perr, programa, software });
                     return;
                 }
                 // Progreso vivo de la importación: fase y porcentaje del modelo que se está importando.
@@ -366,7 +366,7 @@ public static class Acciones {
                         && cur.TryGetProperty("phase", out JsonElement cph) && cph.ValueKind == JsonValueKind.String) {
                     string fase = cph.GetString() ?? "";
                     int? pct = cur.TryGetProperty("pct", out JsonElement cp) && cp.ValueKind == JsonValueKind.Number
-                            && cp.TryGetDouble(out double ctn) ? (int)Math.Clamp(Math.Round(ctn), 0, 100) : null;
+                            && cp.TryGetDouble(out double valor) ? (int)Math.Clamp(Math.Round(valor), 0, 100) : null;
                     DateTime ahora = DateTime.UtcNow;
                     // Sin repetidos y como mucho una emisión cada 200 ms.
                     if (hayUlt && fase == faseUlt && pct == pctUlt) continue;

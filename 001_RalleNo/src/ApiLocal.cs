@@ -95,9 +95,9 @@ public static class ApiLocal
             case "/api/cancelar":
                 Exigir(metodo, "POST");
                 {
-                    var (_, _, _, codigo, _) = Consultas.Basico(Id(Cuerpo(cuerpo)))
+                    var (_, _, _, ric, _) = Consultas.Basico(Id(Cuerpo(cuerpo)))
                         ?? throw new ErrorLocal(404, "NO_ENCONTRADO", "el modelo no existe en el catálogo");
-                    return (200, new { ok = true, parado = Descargas.Cancelar(codigo) });
+                    return (200, new { ok = true, parado = Descargas.Cancelar(ric) });
                 }
 
             case "/api/actualizacion/comprobar":
@@ -464,7 +464,7 @@ public static class ApiLocal
         {
             case "carpeta": Abrir.Carpeta(Config.DirModelos); return;
             case "modelo":
-                var modelo = Acciones.Preparar(Id(b)).Item2;
+                var modelo = Acciones.Preparar(Id(b)).R;
                 string dir = Resolver.DirModelo(modelo.Codigo, modelo.Titulo);
                 if (!Directory.Exists(dir)) throw new ErrorLocal(404, "NO_DESCARGADO", "This model is not on this computer yet");
                 string maxpack = Path.Combine(dir, "max");   // la versión de 3ds Max, si la hay

@@ -128,7 +128,7 @@ public static class Biblioteca
         if (quito) EmitirCambios();
     }
 
-    /// <summary>Si el RIC está en la biblioteca local completo — toda fuente (Etapa 12):
+    /// <summary>Si el RIC está en la biblioteca local completo — toda fuente:
     /// Oakland y Google también llevan su carpeta <ric> con _LISTO_<ric>.</summary>
     public static bool EsLocal(string ric)
     {
@@ -178,7 +178,7 @@ public static class Biblioteca
     }
     private static int _descargados;
 
-    /// <summary>Historia (Etapa 19): descargados y favoritos van en un único
+    /// <summary>Descargados y favoritos van en un único
     /// paquete a toda la UI.</summary>
     public static object Contadores() => new { descargados = ContarDescargados(), favoritos = Usuario.ContarFavoritos() };
 
@@ -189,7 +189,7 @@ public static class Biblioteca
     }
 
     /// <summary>Los recuadros «Descargados» y «Favoritos» del buscador — la UI se
-    /// refresca sola al emitirlo, sin recargar la página (Etapa 17). La biblioteca
+    /// refresca sola al emitirlo, sin recargar la página. La biblioteca
     /// y los favoritos emiten por su lado; esto sirve a los dos a la vez.</summary>
     public static void EmitirContadores()
     {

@@ -88,7 +88,7 @@ public static class CachesDisco
         return (total, peso, borrados);
     }
 
-    // — Autoprueba (Etapa 13).
+    // — Autoprueba.
     public static int Autoprueba()
     {
         Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new System.Text.UTF8Encoding(false)) { AutoFlush = true });
@@ -130,9 +130,9 @@ public static class CachesDisco
         for (var i = 1; i <= 5; i++) Reciente(Path.Combine(mini, "0", $"{i}.jpg"), 100, 50 + i);
         using (new FileStream(Path.Combine(mini, "0", "5.jpg"), FileMode.Open, FileAccess.Read, FileShare.Read))
         {
-            var mb = Limpiar(mini, 300 * 1024L);
+            var resultado = Limpiar(mini, 300 * 1024L);
             E(File.Exists(Path.Combine(mini, "0", "5.jpg")), "no borra un fichero abierto por otro proceso (envío en curso)");
-            E(mb.borrados >= 1 && mb.despues < 500 * 1024L, $"en mini borra los demás hasta bajar del tope ({mb.borrados} ficheros, quedan {mb.despues / 1024} KB)");
+            E(resultado.borrados >= 1 && resultado.despues < 500 * 1024L, $"en mini borra los demás hasta bajar del tope ({resultado.borrados} ficheros, quedan {resultado.despues / 1024} KB)");
         }
 
         try { Limpiar(modelos, 1); E(false, "debe rechazar otras carpetas"); }

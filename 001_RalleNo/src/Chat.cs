@@ -27,8 +27,8 @@ public static class Chat
                         && u.ValueKind == System.Text.Json.JsonValueKind.String
                         && chat.TryGetProperty("token", out var t)
                         && t.ValueKind == System.Text.Json.JsonValueKind.String
-                        && Uri.TryCreate(u.GetString(), UriKind.Absolute, out var dir)
-                        && dir.Scheme == Uri.UriSchemeHttps)
+                        && Uri.TryCreate(u.GetString(), UriKind.Absolute, out var uri)
+                        && uri.Scheme == Uri.UriSchemeHttps)
                         _objeto = new { url = u.GetString(), token = t.GetString() };
                 }
                 catch (Exception e)

@@ -18,8 +18,8 @@ internal static class Compatibilidad
 
     public static string[] Split(this string texto, char separador, StringSplitOptions opciones)
     {
-        var partes = texto.Split(new[] { separador }, opciones & StringSplitOptions.RemoveEmptyEntries & ~(StringSplitOptions)2);
-        if (((int)opciones & 2) == 0) return partes;
+        var partes = texto.Split(new[] { separador }, opciones & StringSplitOptions.RemoveEmptyEntries & ~StringSplitOptions.TrimEntries);
+        if ((opciones & StringSplitOptions.TrimEntries) == 0) return partes;
         partes = partes.Select(p => p.Trim()).ToArray();
         return (opciones & StringSplitOptions.RemoveEmptyEntries) != 0 ? partes.Where(p => p.Length > 0).ToArray() : partes;
     }

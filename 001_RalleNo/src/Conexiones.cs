@@ -24,7 +24,7 @@ public static class Conexiones
     /// <summary>Guarda las conexiones vivas y la elegida a mano.</summary>
     private static readonly object Cerrojo = new();
 
-    private static readonly System.Collections.Generic.Dictionary<string, Conexion> Vivas = new();
+    private static readonly Dictionary<string, Conexion> Vivas = new();
     private static string _texto = "";
     private static string _ultimoMax = "";
     private static string _ultimoConexiones = "";
@@ -615,7 +615,7 @@ public static class Conexiones
         {
             ["conectado"] = max != null,
             ["anio"] = max?.Anio,
-            ["motores"] = (object?)max?.Motores ?? new List<string>(),
+            ["motores"] = max?.Motores ?? new List<string>(),
             ["renderer"] = max?.Renderer,
             ["ocupado"] = max?.EstaOcupado ?? false,
             ["versiones"] = Programas.VersionesMax(f.Lista)

@@ -81,9 +81,9 @@ public sealed class Config
         get
         {
             string? env = Environment.GetEnvironmentVariable("VELBEREX_BETA_SERVIDOR");
-            string basePar = !string.IsNullOrEmpty(env) ? env : string.IsNullOrWhiteSpace(Servidor)
+            string url = !string.IsNullOrEmpty(env) ? env : string.IsNullOrWhiteSpace(Servidor)
                 ? "https://chat.callalio.com/app" : Servidor;
-            return basePar.TrimEnd('/');
+            return url.TrimEnd('/');
         }
     }
 

@@ -62,8 +62,8 @@ public static class Consultas
 
     public static async Task<object> PacksAsync(long id)
     {
-        var ruta = Catalogo.Con(cx => Fila(cx, id, "ruta")) ?? throw NoEncontrado();
-        return new { ok = true, packs = await Packs.ParaModeloAsync(ruta.Item1 as string) };
+        var fila = Catalogo.Con(cx => Fila(cx, id, "ruta")) ?? throw NoEncontrado();
+        return new { ok = true, packs = await Packs.ParaModeloAsync(fila.Item1 as string) };
     }
 
     /// <summary>Los de la misma subcategoría (y después de la misma categoría), del catálogo local.</summary>

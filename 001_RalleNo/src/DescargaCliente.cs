@@ -96,7 +96,7 @@ public static class DescargaCliente
                     : new { motor = Config.Actual.Ajustes.Motor, formato };
                 using var doc = await ServidorRemoto.PostAsync(
                     $"/v1/modelo/{r.IdAsset}/enlaces", cuerpo, ct, cabeceras.Count > 0 ? cabeceras : null);
-                string? Xk(string k) =>
+                string? Texto(string k) =>
                     doc.RootElement.ValueKind == JsonValueKind.Object &&
                     doc.RootElement.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String
                         ? v.GetString() : null;
@@ -104,7 +104,7 @@ public static class DescargaCliente
                 if (doc.RootElement.ValueKind == JsonValueKind.Object &&
                     doc.RootElement.TryGetProperty("cupo", out var cupoDeEnlaces))
                     Cuenta.PonerCupo(cupoDeEnlaces);
-                return (LeerEnlaces(doc.RootElement, dir), Xk("formato"), Xk("principal"));
+                return (LeerEnlaces(doc.RootElement, dir), Texto("formato"), Texto("principal"));
             }
             catch (ErrorServidor e) when (e.Estado == 429 && e.Codigo == "LIMITE_DIA")
             {
@@ -203,17 +203,17 @@ public static class DescargaCliente
     private static async Task PorTrozosAsync(Sesion s, Fichero f, int gen, string ruta, string parte,
         Action<long> ajusta, CancellationToken ct)
     {
-        int Trozos = NumTrozos(f.Bytes);
+        int numTrozos = NumTrozos(f.Bytes);
         for (int i = 0; i < 4; i++) try { File.Delete(parte + ".t" + i); } catch { }
-        long tam = (f.Bytes + Trozos - 1) / Trozos;
-        long[] hechos = new long[Trozos];
+        long tam = (f.Bytes + numTrozos - 1) / numTrozos;
+        long[] hechos = new long[numTrozos];
         object cerrojo = new();
         using var grupo = CancellationTokenSource.CreateLinkedTokenSource(ct);
         async Task TrozoAsync(int i)
         {
-                long desde = (long)i * tam, hasta = Math.Min(f.Bytes, desde + tam) - 1;
+                long desde = i * tam, hasta = Math.Min(f.Bytes, desde + tam) - 1;
                 long len = hasta - desde + 1;
-                string trozo = RutaTrozo(parte, Trozos, i);
+                string trozo = RutaTrozo(parte, numTrozos, i);
                 long hecho = File.Exists(trozo) ? new FileInfo(trozo).Length : 0;
                 if (hecho > len) { File.Delete(trozo); hecho = 0; }
                 lock (cerrojo) { hechos[i] = hecho; ajusta(hechos.Sum()); }
@@ -273,7 +273,7 @@ public static class DescargaCliente
                 catch { try { grupo.Cancel(); } catch { } throw; }
                 finally { s.Conexiones.Release(); }
         }
-        var tareas = Enumerable.Range(0, Trozos).Select(i => Task.Run(() => TrozoAsync(i))).ToList();
+        var tareas = Enumerable.Range(0, numTrozos).Select(i => Task.Run(() => TrozoAsync(i))).ToList();
         try { await Task.WhenAll(tareas); } catch { }
         // Relanza el error real, no la cancelación que provocó en los demás.
         var fallido = tareas.Where(t => t.IsFaulted).Select(t => t.Exception!.GetBaseException())
@@ -285,15 +285,15 @@ public static class DescargaCliente
             throw new Reintentable("la descarga por trozos se interrumpió");
         string uniendo = parte + ".uniendo";
         using (var salida = new FileStream(uniendo, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true))
-            for (int i = 0; i < Trozos; i++)
+            for (int i = 0; i < numTrozos; i++)
             {
-                string trozo = RutaTrozo(parte, Trozos, i);
+                string trozo = RutaTrozo(parte, numTrozos, i);
                 if (!File.Exists(trozo)) continue;
                 using var fe = new FileStream(trozo, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, useAsync: true);
                 await fe.CopyToAsync(salida, 1024 * 1024, ct);
             }
         File.Move(uniendo, parte, overwrite: true);
-        for (int i = 0; i < Trozos; i++) try { File.Delete(RutaTrozo(parte, Trozos, i)); } catch { }
+        for (int i = 0; i < numTrozos; i++) try { File.Delete(RutaTrozo(parte, numTrozos, i)); } catch { }
     }
 
     /// <summary>Restos de una descarga que no terminó: el parcial y los trozos.</summary>

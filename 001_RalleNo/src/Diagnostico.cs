@@ -199,34 +199,34 @@ public static class Diagnostico
     {
         var sb = new StringBuilder();
 
-        void Z(string clave, object? valor) =>
+        void Campo(string clave, object? valor) =>
             sb.Append(clave).Append(": ").Append(Limpieza.Limpia(valor?.ToString() ?? "")).Append('\n');
 
         sb.Append("callalio diagnostic package\n");
-        Z("generated_utc", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
-        Z("app_version", Program.Version);
-        Z("mode", Modo.Cliente ? "client" : "local");
-        Z("install_id", IdInstalacion());
-        Z("language", Config.Actual.Ajustes.Idioma);
-        Z("theme", Config.Actual.Ajustes.Tema);
-        Z("windows", Seguro(() => System.Runtime.InteropServices.RuntimeInformation.OSDescription));
-        Z("windows_build", Seguro(() => Environment.OSVersion.Version.ToString()));
-        Z("architecture", Seguro(() => $"os={System.Runtime.InteropServices.RuntimeInformation.OSArchitecture} process={System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture}"));
-        Z("dotnet", Seguro(() => System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription));
-        Z("webview2", Seguro(() => CoreWebView2Environment.GetAvailableBrowserVersionString()));
-        Z("local_server_port", Config.Actual.Puerto);
-        Z("chosen_program", string.IsNullOrEmpty(Config.Actual.ProgramaElegido)
+        Campo("generated_utc", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
+        Campo("app_version", Program.Version);
+        Campo("mode", Modo.Cliente ? "client" : "local");
+        Campo("install_id", IdInstalacion());
+        Campo("language", Config.Actual.Ajustes.Idioma);
+        Campo("theme", Config.Actual.Ajustes.Tema);
+        Campo("windows", Seguro(() => System.Runtime.InteropServices.RuntimeInformation.OSDescription));
+        Campo("windows_build", Seguro(() => Environment.OSVersion.Version.ToString()));
+        Campo("architecture", Seguro(() => $"os={System.Runtime.InteropServices.RuntimeInformation.OSArchitecture} process={System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture}"));
+        Campo("dotnet", Seguro(() => System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription));
+        Campo("webview2", Seguro(() => CoreWebView2Environment.GetAvailableBrowserVersionString()));
+        Campo("local_server_port", Config.Actual.Puerto);
+        Campo("chosen_program", string.IsNullOrEmpty(Config.Actual.ProgramaElegido)
             ? "(none)" : Config.Actual.ProgramaElegido + (Config.Actual.ProgramaAuto ? " (automático)" : ""));
 
         if (ctx is not null)
         {
-            Z("context_origin", Corta(ctx.Origen));
-            Z("context_code", Corta(ctx.Codigo));
-            Z("context_model", Corta(ctx.Modelo));
-            Z("context_program", Corta(ctx.Programa));
-            Z("context_error", Corta(ctx.Error, 400));
+            Campo("context_origin", Corta(ctx.Origen));
+            Campo("context_code", Corta(ctx.Codigo));
+            Campo("context_model", Corta(ctx.Modelo));
+            Campo("context_program", Corta(ctx.Programa));
+            Campo("context_error", Corta(ctx.Error, 400));
             if (string.Equals(ctx.Codigo, "SIN_DESTINO", StringComparison.OrdinalIgnoreCase))
-                Z("context_detail", Corta(Seguro(ResumenElegido), 400));
+                Campo("context_detail", Corta(Seguro(ResumenElegido), 400));
         }
 
         if (vivo)

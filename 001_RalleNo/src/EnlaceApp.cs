@@ -99,7 +99,7 @@ public static class EnlaceApp
             using (var fs = new FileStream(ruta, FileMode.Open, FileAccess.Read,
                        FileShare.Read | FileShare.Write | FileShare.Delete))
             using (var sr = new StreamReader(fs))
-                texto = sr.ReadToEnd(1024);
+                texto = sr.LeeComoMucho(1024);
 
             // Se borra en cuanto se lee, valga o no: así no se vuelve a procesar.
             try { File.Delete(ruta); } catch { /* lo retirará el siguiente arranque */ }
@@ -112,7 +112,7 @@ public static class EnlaceApp
         return null;
     }
 
-    static string ReadToEnd(this StreamReader sr, int max)
+    static string LeeComoMucho(this StreamReader sr, int max)
     {
         var buf = new char[max];
         int n = sr.Read(buf, 0, max);
@@ -196,9 +196,9 @@ public static class EnlaceApp
             catch (Exception x) { Registro.Log($"Protocolo: no se pudo limpiar la clave antigua: {x.Message}"); }
             var raiz = $@"Software\Classes\{clave}";
 
-            using (var miraSi = Microsoft.Win32.Registry.CurrentUser.OpenSubKey($@"{raiz}\shell\open\command"))
+            using (var miraOrden = Microsoft.Win32.Registry.CurrentUser.OpenSubKey($@"{raiz}\shell\open\command"))
             using (var miraRaiz = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(raiz))
-                if (miraSi?.GetValue("") as string == Orden(exe)
+                if (miraOrden?.GetValue("") as string == Orden(exe)
                     && miraRaiz?.GetValue("URL Protocol") is not null)
                     return;
 

@@ -26,6 +26,6 @@ public sealed class Ajustes
     [JsonPropertyName("motor")]           public string Motor { get; set; } = "corona";
     [JsonPropertyName("orden")]           public string Orden { get; set; } = "nuevos";
     [JsonPropertyName("paso")]            public int Paso { get; set; } = 3;
-    [JsonPropertyName("sketchup_texturas")] public int SketchupTexturas { get; set; } = 2048;
+    [JsonPropertyName("sketchup_texturas")] public int SketchupTexturas { get; set; } = ReduceTexturas.LadoMaxSketchUp;
     [JsonPropertyName("sketchup_ligero")] public bool SketchupLigero { get; set; } = true;
 }
