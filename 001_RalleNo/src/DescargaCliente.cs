@@ -396,7 +396,7 @@ public static class DescargaCliente
                         ajusta(0);
                         await s.RenovarAsync(s.Generacion, ct);
                         if (s.D.Formato != "max" && ruta == s.D.Principal &&
-                            s.Actual(ruta).Item1.Md5 == f.Md5)
+                            s.Actual(ruta).f.Md5 == f.Md5)
                             throw new ErrorDescarga("SIN_FUENTE",
                                 "El servidor envió un fichero con un md5 que no cuadra (" + ruta + ")");
                         if (intento < MaxReintentos + 1)

@@ -82,7 +82,7 @@ public static partial class Informes
     /// </summary>
     public static async Task<object> VistaAsync(ContextoInforme ctx)
     {
-        Paquete paquete = await Diagnostico.ConstruyeAsync(ctx, true, true, 2_097_152);
+        Paquete paquete = await Diagnostico.ConstruyeAsync(ctx, true, true, Diagnostico.MaxGz);
         return new
         {
             log = true,
@@ -161,7 +161,7 @@ public static partial class Informes
         byte[]? gz = null;
         if (registro)
         {
-            Paquete paquete = await Diagnostico.ConstruyeAsync(ctx, true, true, 2_097_152);
+            Paquete paquete = await Diagnostico.ConstruyeAsync(ctx, true, true, Diagnostico.MaxGz);
             gz = paquete.Gz;
         }
 
@@ -243,9 +243,9 @@ public static partial class Informes
         int n = 0;
         foreach (ImagenInforme foto in s.Imagenes)
         {
-            ByteArrayContent value = new(foto.Datos);
-            value.Headers.ContentType = new MediaTypeHeaderValue(foto.Mime);
-            formulario.Add(value, "images", $"captura-{++n}.{foto.Ext}");
+            ByteArrayContent contenido = new(foto.Datos);
+            contenido.Headers.ContentType = new MediaTypeHeaderValue(foto.Mime);
+            formulario.Add(contenido, "images", $"captura-{++n}.{foto.Ext}");
         }
 
         try

@@ -28,8 +28,7 @@ public static class Miniaturas
         }
         catch (Exception ex) { Registro.Log($"Preview nueva de {id}: {ex.Message}"); }
         if (n > 1) return (null, false);
-        var r2 = await ObtenerAsync(id);
-        return (r2, false);
+        return (await ObtenerAsync(id), false);
     }
 
     // Ruta de la miniatura para mostrar en programas: la preview nueva si ya está en disco
@@ -45,10 +44,10 @@ public static class Miniaturas
                 if (pre != null)
                 {
                     int[] tallas = [360, 480, 240, 720];
-                    foreach (var tao in tallas)
+                    foreach (var talla in tallas)
                     {
-                        var trampilla = PreviewsNuevas.RutaImagen(pre, 1, tao);
-                        if (File.Exists(trampilla)) { CachesDisco.Toca(trampilla); return trampilla; }
+                        var rutaTalla = PreviewsNuevas.RutaImagen(pre, 1, talla);
+                        if (File.Exists(rutaTalla)) { CachesDisco.Toca(rutaTalla); return rutaTalla; }
                     }
                     var ft = PreviewsNuevas.ImagenAsync(pre, 1, 360);
                     if (ft.Wait(800) && ft.Result is { } rt) return rt;
@@ -80,7 +79,7 @@ public static class Miniaturas
         var local = Ruta(id);
         if (File.Exists(local)) return Task.FromResult<string?>(local);
         // Fallo reciente => no reintentamos.
-        if (Fallos.TryGetValue(id, out var tope) && DateTime.UtcNow - tope < TimeSpan.FromMinutes(5))
+        if (Fallos.TryGetValue(id, out var fallo) && DateTime.UtcNow - fallo < TimeSpan.FromMinutes(5))
             return Task.FromResult<string?>(null);
         return EnCurso.GetOrAdd(id,
             i => new Lazy<Task<string?>>(() => BajarAsync(i))).Value;

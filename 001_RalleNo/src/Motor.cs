@@ -60,7 +60,7 @@ public static class Motor
     /// Ruta del motor versionado
     public static string RutaVersionada => Config.Ruta("engine", NombreVersionado);
 
-    public static string RutaCargador => Config.Ruta("engine", "velberex_beta_engine.ms");
+    public static string RutaCargador => Config.Ruta("engine", Cargador);
 
     /// Despliega el motor que viene en la carpeta del lanzador, apunta el cargador a él y
     /// borra los motores versionados de otras versiones.
@@ -68,7 +68,7 @@ public static class Motor
     {
         try
         {
-            var origen = Path.Combine(AppContext.BaseDirectory, "max", Fuente);
+            var origen = RutaFuente;
             if (File.Exists(origen))
             {
                 EscribirSiCambia(RutaVersionada, File.ReadAllBytes(origen));

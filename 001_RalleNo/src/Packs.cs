@@ -188,7 +188,7 @@ public static class Packs
                                         .Where(c => !SinInformacion.IsMatch(c))
                                         .ToList();
 
-        var ultimaLimpia = carpetas.Select(c => NumeroDelante.Replace(Limpia(c), "")).ToList();
+        var carpetasLimpias = carpetas.Select(c => NumeroDelante.Replace(Limpia(c), "")).ToList();
         var palabrasCarpetas = carpetas.SelectMany(Palabras).ToHashSet();
         var palabrasNombre = Palabras(nombre).ToHashSet();
 
@@ -198,7 +198,7 @@ public static class Packs
                 categoriasCarpeta.Add(cat);
 
         // carpeta exacta (lo más fiel): "5_Aluminium", "5.Rectangles", "8.Entrances"...
-        var ultima = ultimaLimpia.Count > 0 ? ultimaLimpia[^1] : "";
+        var ultima = carpetasLimpias.Count > 0 ? carpetasLimpias[^1] : "";
 
         var cand = new List<(Pack p, int rel, int comp)>();
         foreach (var pack in packs)
@@ -209,19 +209,19 @@ public static class Packs
             foreach (var (cat, sub) in pack.DeCategoria)
             {
                 string cl = Limpia(cat), sl = Limpia(sub);
-                var catSinLio = Palabras(cat);
+                var palabrasCat = Palabras(cat);
                 //                      “Roofing & Decks” ≅ “Roofing Decks”
                 int peso = pack.Comp.TryGetValue(cat, out var p) ? p : 0;
 
-                if (catSinLio.Any(w => palabrasNombre.Contains(w)))
+                if (palabrasCat.Any(w => palabrasNombre.Contains(w)))
                     palabraNombre = true;
 
                 if (cl == ultima)
                 { mejor = Math.Max(mejor, 6); comp += peso; }       // "Aluminium"
-                else if (ultimaLimpia.Contains(sl) || ultimaLimpia.Contains(cl))
+                else if (carpetasLimpias.Contains(sl) || carpetasLimpias.Contains(cl))
                 { mejor = Math.Max(mejor, 4); comp += peso; }       // "Wood" en .../05.Texture/Wood
                 else if (categoriasCarpeta.Contains(sub))
-                { bool detalle = catSinLio.Any(w => palabrasCarpetas.Contains(w));
+                { bool detalle = palabrasCat.Any(w => palabrasCarpetas.Contains(w));
                   mejor = Math.Max(mejor, detalle ? 5 : 3); comp += peso; }  // "Plants > Trees"
                 else if (palabraNombre)
                 { mejor = Math.Max(mejor, 2); comp += peso; }
@@ -235,7 +235,7 @@ public static class Packs
                    .ThenByDescending(x => x.comp)
                    .ThenByDescending(x => x.p.Models)
                    .Take(cuantos)
-                   .Select(x => x.Item1)
+                   .Select(x => x.p)
                    .ToList();
     }
 

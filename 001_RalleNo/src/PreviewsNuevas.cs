@@ -268,7 +268,7 @@ public static class PreviewsNuevas
         {
             return Task.FromResult<string?>(ruta);
         }
-        return Fallos.TryGetValue(ruta, out var hasta) && DateTime.UtcNow - hasta < TimeSpan.FromMinutes(5) ? Task.FromResult<string?>(null) : EnCurso.GetOrAdd(ruta, _ => new Lazy<Task<string?>>(() => BajarAsync(e, n, w, ruta))).Value;
+        return Fallos.TryGetValue(ruta, out var fallo) && DateTime.UtcNow - fallo < TimeSpan.FromMinutes(5) ? Task.FromResult<string?>(null) : EnCurso.GetOrAdd(ruta, _ => new Lazy<Task<string?>>(() => BajarAsync(e, n, w, ruta))).Value;
     }
 
     private static async Task<string?> BajarAsync(EntradaPreview e, int n, int w, string ruta)

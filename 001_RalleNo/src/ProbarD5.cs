@@ -23,7 +23,7 @@ static class ProbarD5
             Registro.Log("probar-d5: " + t);
         }
         string orden = i + 1 < args.Length ? args[i + 1] : "";
-        string subir = i + 2 < args.Length ? args[i + 2] : "";
+        string ruta = i + 2 < args.Length ? args[i + 2] : "";
         try
         {
             Apunta($"versiones instaladas: [{string.Join(", ", PuenteD5.Instaladas())}]; abierta: {PuenteD5.Proceso()}");
@@ -35,7 +35,7 @@ static class ProbarD5
                     return 0;
                 case "importar":
                 {
-                    PuenteD5.ImportarAsync(subir, p => Apunta($"avance {p} %"),
+                    PuenteD5.ImportarAsync(ruta, p => Apunta($"avance {p} %"),
                         CancellationToken.None, () => Apunta("fichero aceptado por D5")).GetAwaiter().GetResult();
                     Apunta("RESULTADO: importado");
                     return 0;
@@ -43,7 +43,7 @@ static class ProbarD5
                 case "vigila":
                 {
                     // Vuelca lo que muestra el panel del D5 para el fichero indicado cada vez que cambia, durante 25 s.
-                    string buscar = Path.GetFileNameWithoutExtension(subir);
+                    string buscar = Path.GetFileNameWithoutExtension(ruta);
                     string vista = "";
                     var pacienciaVigila = Stopwatch.StartNew();
                     while (pacienciaVigila.Elapsed < TimeSpan.FromSeconds(25))
@@ -72,7 +72,7 @@ static class ProbarD5
                     {
                         try
                         {
-                            PuenteD5.ImportarAsync(subir, p => Apunta($"avance {p} %"), default, null).GetAwaiter().GetResult();
+                            PuenteD5.ImportarAsync(ruta, p => Apunta($"avance {p} %"), default, null).GetAwaiter().GetResult();
                             Apunta("RESULTADO: ERROR, importó con un diálogo abierto");
                             return 1;
                         }

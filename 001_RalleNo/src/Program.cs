@@ -58,8 +58,8 @@ public static class Program
         }
 
         var enlace = EnlaceApp.DeArgumentos(args);
-        long? modelo = enlace.Item1 == EnlaceApp.Tipo.Modelo ? enlace.Item2 : null;
-        if (!InstanciaUnica.Adquirir(modelo, enlace.Item1 == EnlaceApp.Tipo.Abrir))
+        long? modelo = enlace.tipo == EnlaceApp.Tipo.Modelo ? enlace.id : null;
+        if (!InstanciaUnica.Adquirir(modelo, enlace.tipo == EnlaceApp.Tipo.Abrir))
         {
             Registro.Log("Ya hay otra callalio abierta con estos datos: se le avisa y esta copia sale");
             return;
@@ -68,7 +68,7 @@ public static class Program
         Registro.Log($"Arranque v{Version} modo {(Modo.Cliente ? "cliente" : "local")} {(sinVentana ? "(sin ventana)" : "")}");
         Diagnostico.SesionIniciar();
         EnlaceApp.Registrar();
-        if (enlace.Item1 == EnlaceApp.Tipo.Modelo) EnlaceApp.AbrirModelo(enlace.Item2);
+        if (enlace.tipo == EnlaceApp.Tipo.Modelo) EnlaceApp.AbrirModelo(enlace.id);
         Motor.Instalar();
         AligeraMalla.SincronizaAjuste();
 
@@ -115,7 +115,7 @@ public static class Program
         {
             try
             {
-                Registro.Log("preparar-drop: " + Arrastre.Preparar(args[iDrop + 1], "").Item3);
+                Registro.Log("preparar-drop: " + Arrastre.Preparar(args[iDrop + 1], "").Ruta);
             }
             catch (Exception ex)
             {
@@ -132,7 +132,7 @@ public static class Program
                 {
                     for (var intento = 0; intento < 200 && (Conexiones.Destino == null || !Cuenta.Conectada); intento++)
                         Thread.Sleep(100);
-                    Registro.Log("preparar-drop-id: " + Arrastre.PrepararPorId(idAsset).Item3);
+                    Registro.Log("preparar-drop-id: " + Arrastre.PrepararPorId(idAsset).Ruta);
                 }
                 catch (Exception ex)
                 {

@@ -118,8 +118,8 @@ public static class ProgramaAuto
             try
             {
                 var r = await ApiLocal.ElegirProgramaAsync(p, d.Version, true);
-                if (r.Item2) Registro.Log($"Programa elegido automáticamente: {d.Programa} {d.Version} ({d.Motivo})");
-                return r.Item2;
+                if (r.seFija) Registro.Log($"Programa elegido automáticamente: {d.Programa} {d.Version} ({d.Motivo})");
+                return r.seFija;
             }
             catch (Exception ex)
             {
