@@ -123,7 +123,7 @@ public static class PuenteHoudini
     /// </summary>
     public static List<string> Instaladas()
     {
-        var vs = new HashSet<(int Mj, int mn)>();
+        var vs = new HashSet<(int Mayor, int Menor)>();
         try
         {
             string falsas = Environment.GetEnvironmentVariable("VELBEREX_BETA_HOUDINI_VERSIONES");
@@ -144,17 +144,17 @@ public static class PuenteHoudini
             }
         }
         catch (Exception e) { Registro.Log("Versiones de Houdini: " + e.Message); }
-        return vs.OrderByDescending(x => x).Select(x => $"{x.Mj}.{x.mn}").Where(VersionValida).ToList();
+        return vs.OrderByDescending(x => x).Select(x => $"{x.Mayor}.{x.Menor}").Where(VersionValida).ToList();
     }
 
-    private static void AnadeVersion(string texto, HashSet<(int Mj, int mn)> vs)
+    private static void AnadeVersion(string texto, HashSet<(int Mayor, int Menor)> vs)
     {
         var partes = texto.Trim().Split('.');   // "21.0.631" also comes in three parts
         if (partes.Length >= 2 && int.TryParse(partes[0], out int mj) && int.TryParse(partes[1], out int mn))
             vs.Add((mj, mn));
     }
 
-    private static void AnadeDeRegistro(HashSet<(int Mj, int mn)> vs)
+    private static void AnadeDeRegistro(HashSet<(int Mayor, int Menor)> vs)
     {
         if (!OperatingSystem.IsWindows()) return;   // Houdini's registry only exists on Win
         try
@@ -168,8 +168,8 @@ public static class PuenteHoudini
                 {
                     if (!Regex.IsMatch(sub, @"^\d+\.\d+(\.\d+)+$")) continue;   // only version names
                     // the path may come quoted
-                    if (hou.GetValue(sub) is string ruta && ruta.Trim().Trim('"') is { Length: > 0 } rec
-                        && File.Exists(Path.Combine(rec, "bin", "houdini.exe")))
+                    if (hou.GetValue(sub) is string ruta && ruta.Trim().Trim('"') is { Length: > 0 } carpeta
+                        && File.Exists(Path.Combine(carpeta, "bin", "houdini.exe")))
                         AnadeVersion(sub, vs);
                 }
                 catch { }

@@ -101,10 +101,10 @@ public static class PuenteLumion
                     var desde = DateTime.UtcNow;
                     try { desde = p.StartTime.ToUniversalTime(); } catch { }
                     var instaladas = Instaladas();
-                    var de_exe = VersionDeExe(RutaExe(p.Id));
-                    var version = (de_exe != null && instaladas.Contains(de_exe))
-                        ? de_exe
-                        : de_exe ?? instaladas.FirstOrDefault() ?? "";
+                    var versionExe = VersionDeExe(RutaExe(p.Id));
+                    var version = (versionExe != null && instaladas.Contains(versionExe))
+                        ? versionExe
+                        : versionExe ?? instaladas.FirstOrDefault() ?? "";
                     if (version.Length == 0) continue;
                     return new LumionInfo(p.Id, desde, version, Elevado(p.Id));
                 }

@@ -51,21 +51,21 @@ public static class PuenteMax
     /// <summary>Carpetas de instalación por año, según el registro (HKLM).</summary>
     private static Dictionary<int, string> InstaladasRegistro()
     {
-        var M = new Dictionary<int, string>();
+        var carpetas = new Dictionary<int, string>();
         // Override de pruebas: lista los años indicados aunque no estén instalados.
         var forzadas = Environment.GetEnvironmentVariable("VELBEREX_BETA_MAX_VERSIONES");
         if (forzadas != null)
         {
             foreach (var t in forzadas.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                if (int.TryParse(t, out var y) && y >= 2018) M[y] = "";
-            return M;
+                if (int.TryParse(t, out var y) && y >= 2018) carpetas[y] = "";
+            return carpetas;
         }
 
         try
         {
             using var basek = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             using var k = basek.OpenSubKey(@"SOFTWARE\Autodesk\3dsMax");
-            if (k == null) return M;
+            if (k == null) return carpetas;
             foreach (var sub in k.GetSubKeyNames())
             {
                 var m = Regex.Match(sub, @"^(\d{2})\.0$");
@@ -74,18 +74,18 @@ public static class PuenteMax
                 if (year < 2018) continue;
                 using var vk = k.OpenSubKey(sub);
                 if (vk?.GetValue("Installdir") is not string path || string.IsNullOrWhiteSpace(path)) continue;
-                M[year] = path;
+                carpetas[year] = path;
             }
         }
         catch (Exception ex) { Registro.Log("Registro de 3ds Max: " + ex.Message); }
-        return M;
+        return carpetas;
     }
 
     public static Dictionary<int, string> CarpetasInstalacion() => InstaladasRegistro();
 
     public static List<int> Instaladas()
     {
-        var idiomas = new HashSet<int>(InstaladasRegistro().Keys);
+        var anios = new HashSet<int>(InstaladasRegistro().Keys);
         // Solo vale el año si tiene al menos una carpeta de idioma.
         try
         {
@@ -95,11 +95,11 @@ public static class PuenteMax
                     var m = CarpetaVersion.Match(Path.GetFileName(dir));
                     if (m.Success && int.Parse(m.Groups[1].Value) >= 2018
                         && Directory.EnumerateDirectories(dir).Any(x => CarpetaIdioma.IsMatch(Path.GetFileName(x))))
-                        idiomas.Add(int.Parse(m.Groups[1].Value));
+                        anios.Add(int.Parse(m.Groups[1].Value));
                 }
         }
         catch { }
-        return idiomas.OrderBy(x => x).ToList();
+        return anios.OrderBy(x => x).ToList();
     }
 
     /// <summary>Indica si el puente está en alguna carpeta de arranque del año.</summary>
@@ -121,19 +121,19 @@ public static class PuenteMax
     /// <summary>Versiones de 3ds Max abiertas ahora mismo: el anio de cada 3dsmax.exe en marcha.</summary>
     public static HashSet<int> Abiertas()
     {
-        var M = new HashSet<int>();
+        var anios = new HashSet<int>();
         try
         {
             foreach (var p in Process.GetProcessesByName("3dsmax"))
                 using (p)
                     try
                     {
-                        if (AnioDeExe(ProcesoRuta.De(p)) is int a) M.Add(a);
+                        if (AnioDeExe(ProcesoRuta.De(p)) is int a) anios.Add(a);
                     }
                     catch { }
         }
         catch { }
-        return M;
+        return anios;
     }
 
     /// <summary>
@@ -142,19 +142,19 @@ public static class PuenteMax
     /// </summary>
     public static HashSet<int> AniosBloqueados()
     {
-        var M = new HashSet<int>();
+        var bloqueados = new HashSet<int>();
         try
         {
             foreach (var p in Process.GetProcessesByName("3dsmax"))
                 using (p)
                     try
                     {
-                        if (Permisos.BloqueaArrastre(p.Id)) M.Add(AnioDeExe(ProcesoRuta.De(p)) ?? 0);
+                        if (Permisos.BloqueaArrastre(p.Id)) bloqueados.Add(AnioDeExe(ProcesoRuta.De(p)) ?? 0);
                     }
                     catch { }
         }
         catch { }
-        return M;
+        return bloqueados;
     }
 
     /// <summary>Indica si el 3ds Max de un año concreto (o, sin año, cualquiera) bloquea el arrastre.</summary>
@@ -173,7 +173,7 @@ public static class PuenteMax
     /// </summary>
     public static List<MaxAbierto> ProcesosAbiertos()
     {
-        var M = new List<MaxAbierto>();
+        var procesos = new List<MaxAbierto>();
         try
         {
             foreach (var p in Process.GetProcessesByName("3dsmax"))
@@ -185,34 +185,34 @@ public static class PuenteMax
                         var inicio = ProcesoRuta.Inicio(p.Id);
                         var scriptUtc = anio is int a ? FechaScript(a) : null;
                         bool? obsoleto = inicio is DateTime i && scriptUtc is DateTime s ? i < s : null;
-                        M.Add(new(p.Id, anio, inicio, PuenteLumion.Elevado(p.Id), scriptUtc, obsoleto));
+                        procesos.Add(new(p.Id, anio, inicio, PuenteLumion.Elevado(p.Id), scriptUtc, obsoleto));
                     }
                     catch { }
         }
         catch { }
-        return M.OrderBy(x => x.InicioUtc ?? DateTime.MaxValue).ToList();
+        return procesos.OrderBy(x => x.InicioUtc ?? DateTime.MaxValue).ToList();
     }
 
     /// <summary>Última fecha de escritura del script del puente del año (en UTC); null si no está en ninguna carpeta de arranque.</summary>
     public static DateTime? FechaScript(int anio)
     {
-        DateTime? M = null;
+        DateTime? ultima = null;
         foreach (var dir in DirsArranque(anio))
             try
             {
                 var ruta = Path.Combine(dir, Script);
                 if (!File.Exists(ruta)) continue;
                 var f = File.GetLastWriteTimeUtc(ruta);
-                if (M is null || f > M) M = f;
+                if (ultima is null || f > ultima) ultima = f;
             }
             catch { }
-        return M;
+        return ultima;
     }
 
     /// <summary>Cada idioma del 3ds Max del año con la fecha de script del puente en el suyo (null: sin puente en ese idioma).</summary>
     public static List<IdiomaArranque> IdiomasArranque(int anio)
     {
-        var M = new List<IdiomaArranque>();
+        var idiomas = new List<IdiomaArranque>();
         try
         {
             if (Directory.Exists(DirAnio(anio)))
@@ -221,12 +221,12 @@ public static class PuenteMax
                     if (CarpetaIdioma.IsMatch(Path.GetFileName(idioma)))
                     {
                         var ruta = Path.Combine(idioma, "scripts", "startup", Script);
-                        M.Add(new IdiomaArranque(Path.GetFileName(idioma),
+                        idiomas.Add(new IdiomaArranque(Path.GetFileName(idioma),
                             File.Exists(ruta) ? File.GetLastWriteTimeUtc(ruta) : null));
                     }
         }
         catch { }
-        return M;
+        return idiomas;
     }
 
     /// <summary>Indica si el paso 4 está en marcha; ahora siempre responde que no.</summary>

@@ -300,7 +300,7 @@ public static class PuenteRevit
             if (!File.Exists(f)) throw new ErrorLocal(500, "SIN_CONECTOR", $"Falta conectores\\revit\\revit{version}\\{Path.GetFileName(f)} junto a la app");
 
         var manifiesto = File.ReadAllText(srcManifest);
-        var loader     = Lee(LineaVersion, manifiesto)
+        var logica     = Lee(LineaVersion, manifiesto)
             ?? throw new ErrorLocal(500, "SIN_CONECTOR", $"conectores\\revit\\revit{version}\\{Manifiesto} no dice su versión");
         // El manifiesto empaquetado dice también la versión de su cargador.
         var cargador = Lee(LineaCargador, manifiesto)
@@ -350,7 +350,7 @@ public static class PuenteRevit
         }
 
         if (cambioCargador)  Registro.Log($"Cargador de Revit {version} instalado (v{cargador})");
-        if (cambiado) Registro.Log($"Conector de Revit {version} instalado (lógica {loader})");
+        if (cambiado) Registro.Log($"Conector de Revit {version} instalado (lógica {logica})");
         return new(cambioCargador, cambiado, diferido);
     }
 
@@ -407,7 +407,7 @@ public static class PuenteRevit
         {
             var r = await Task.Run(() => AligeraMalla.Aligerar(rutaGltf, m => Registro.Log($"Revit {codigo}: {m}"), ct, perfil: PerfilAligerado, progreso: progreso), ct);
             var seg = (r.Ms / 1000.0).ToString("0.0", System.Globalization.CultureInfo.GetCultureInfo("es-ES"));
-            var lite = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(rutaGltf)))!, PerfilAligerado.Subcarpeta, "lite.gltf");
+            var lite = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(rutaGltf)))!, PerfilAligerado.Subcarpeta, AligeraMalla.NombreLigero);
             if (r.Aligerado && File.Exists(lite))
             {
                 var detalle = r.Motivo == "ya estaba hecho"

@@ -78,9 +78,9 @@ public static class PuenteRhino {
 		{
 			string fichero = Path.Combine(DirPaquete(version), "manifest.txt");
 			if (!File.Exists(fichero)) return null;
-			string? version2 = File.ReadLines(fichero)
+			string? leida = File.ReadLines(fichero)
 				.Select(x => x.Trim()).FirstOrDefault(x => x.Length > 0);
-			return version2 is not null && VersionPaquete.IsMatch(version2) ? version2 : null;
+			return leida is not null && VersionPaquete.IsMatch(leida) ? leida : null;
 		}
 		catch { return null; }
 	}
@@ -116,7 +116,7 @@ public static class PuenteRhino {
 	/// </summary>
 	public static List<string> Instaladas()
 	{
-		var cabilla = new HashSet<int>();
+		var versiones = new HashSet<int>();
 		try
 		{
 			// Pruebas: las versiones se fijan con esta variable.
@@ -124,8 +124,8 @@ public static class PuenteRhino {
 			{
 				foreach (string s in fijas.Split(',',
 					         StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-					if (int.TryParse(s, out int n)) cabilla.Add(n);
-				return cabilla.Where(n => Admitidas.Contains(n)).OrderByDescending(n => n)
+					if (int.TryParse(s, out int n)) versiones.Add(n);
+				return versiones.Where(n => Admitidas.Contains(n)).OrderByDescending(n => n)
 					.Select(n => n.ToString()).ToList();
 			}
 
@@ -141,7 +141,7 @@ public static class PuenteRhino {
 						exes.Add(Path.Combine(carpeta, "System", "Rhino.exe"));
 
 				foreach (string exe in exes)
-					if (MayorDeExe(exe) is { } n) cabilla.Add(n);
+					if (MayorDeExe(exe) is { } n) versiones.Add(n);
 			}
 		}
 		catch (Exception ex)
@@ -149,7 +149,7 @@ public static class PuenteRhino {
 			Registro.Log($"Versiones de Rhino: {ex.Message}");
 		}
 
-		return cabilla.Where(n => Admitidas.Contains(n))
+		return versiones.Where(n => Admitidas.Contains(n))
 			.OrderByDescending(n => n).Select(n => n.ToString()).ToList();
 	}
 
@@ -213,7 +213,7 @@ public static class PuenteRhino {
 			// En modo pruebas no se miran los procesos reales.
 			if (ModoPruebas) return [];
 
-			var cabilla = new HashSet<string>();
+			var abiertas = new HashSet<string>();
 			foreach (Process p in Process.GetProcessesByName("Rhino"))
 			{
 				using (p)
@@ -224,13 +224,13 @@ public static class PuenteRhino {
 						int? n = MayorDeExe(exe);
 						if (n is null && RhinoEnRuta.Match(exe) is { Success: true } m)
 							n = int.Parse(m.Groups[1].Value);
-						if (n is not null) cabilla.Add(n.Value.ToString());
+						if (n is not null) abiertas.Add(n.Value.ToString());
 					}
 					catch { } // con procesos que no se pueden abrir
 				}
 			}
 
-			return cabilla;
+			return abiertas;
 		}
 		catch
 		{
@@ -299,12 +299,12 @@ public static class PuenteRhino {
 					$"Falta conectores\\rhino\\rhino{version}\\{Path.GetFileName(f)} junto a la app");
 
 		// La versión del paquete se lee del manifest.yml que trae la app.
-		string version2 = VersionApp(version)
+		string versionConector = VersionApp(version)
 		                  ?? throw new ErrorLocal(500, "SIN_CONECTOR",
 			                  $"conectores\\rhino\\rhino{version}\\{Manifiesto} no dice su versión");
 
 		string paquete = DirPaquete(version);
-		string carpeta = Path.Combine(paquete, version2);
+		string carpeta = Path.Combine(paquete, versionConector);
 		// Una carpeta nueva se borra si el copiado falla; una que ya existía se deja.
 		bool habiaConector = Directory.Exists(carpeta);
 
@@ -315,12 +315,12 @@ public static class PuenteRhino {
 			CopiaAtomica(manifiesto, Path.Combine(carpeta, Manifiesto));
 
 			// manifest.txt va el último, cuando la carpeta ya está completa.
-			string eldestino = Path.Combine(paquete, "manifest.txt");
-			string temporal = eldestino + ".tmp";
+			string manifiestoTxt = Path.Combine(paquete, "manifest.txt");
+			string temporal = manifiestoTxt + ".tmp";
 			try
 			{
-				File.WriteAllText(temporal, version2 + "\n", new System.Text.UTF8Encoding(false));
-				File.Move(temporal, eldestino, true);
+				File.WriteAllText(temporal, versionConector + "\n", new System.Text.UTF8Encoding(false));
+				File.Move(temporal, manifiestoTxt, true);
 			}
 			catch
 			{
@@ -340,12 +340,12 @@ public static class PuenteRhino {
 		try
 		{
 			foreach (string otra in Directory.EnumerateDirectories(paquete))
-				if (!string.Equals(Path.GetFileName(otra), version2, StringComparison.OrdinalIgnoreCase))
+				if (!string.Equals(Path.GetFileName(otra), versionConector, StringComparison.OrdinalIgnoreCase))
 					try { Directory.Delete(otra, true); } catch { }
 		}
 		catch { }
 
-		Registro.Log($"Conector instalado en Rhino {version} ({version2})");
+		Registro.Log($"Conector instalado en Rhino {version} ({versionConector})");
 	}
 
 	/// <summary>Quita el paquete del conector de esa versión de Rhino.</summary>
@@ -384,18 +384,18 @@ public static class PuenteRhino {
 	{
 		try
 		{
-			string? enlapp = VersionApp(version);
-			if (enlapp is null)
+			string? versionEnApp = VersionApp(version);
+			if (versionEnApp is null)
 			{
 				Registro.Log($"Conector de Rhino {version}: la app no trae su manifest.yml; no se refresca");
 				return;
 			}
 
-			string? decoracion = VersionInstalada(version);
+			string? instalada = VersionInstalada(version);
 			string origen = Path.Combine(DirOrigen(version), Fichero);
-			string destino = Path.Combine(DirPaquete(version), enlapp, Fichero);
+			string destino = Path.Combine(DirPaquete(version), versionEnApp, Fichero);
 
-			if (decoracion == enlapp && File.Exists(destino) && File.Exists(origen)
+			if (instalada == versionEnApp && File.Exists(destino) && File.Exists(origen)
 				&& File.ReadAllBytes(destino).AsSpan().SequenceEqual(File.ReadAllBytes(origen)))
 				return;
 
