@@ -77,7 +77,7 @@ public static class PuenteUnity {
         foreach (var u in Programas.UnityAbiertos()) set.Add(u.Version);
       }
     } catch (Exception e) { Registro.Log("Versiones de Unity: " + e.Message); }
-    return set.Where(VersionValida).OrderByDescending(Clave).Select(v => v).ToList();
+    return set.Where(VersionValida).OrderByDescending(Clave).ToList();
   }
 
   /// <summary>Añade las versiones instaladas bajo una raíz de editores (Hub\Editor o la secundaria).</summary>

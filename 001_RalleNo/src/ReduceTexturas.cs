@@ -156,9 +156,9 @@ public static class ReduceTexturas
             try
             {
                 Directory.CreateDirectory(dirSalida);
-                var tmp = Path.Combine(dirSalida, NombreMarcador);
-                File.WriteAllText(tmp + ".tmp", $"lado={ladoMax} {DateTime.Now:s}");
-                File.Move(tmp + ".tmp", tmp, true);
+                var marcador = Path.Combine(dirSalida, NombreMarcador);
+                File.WriteAllText(marcador + ".tmp", $"lado={ladoMax} {DateTime.Now:s}");
+                File.Move(marcador + ".tmp", marcador, true);
             }
             catch (Exception ex) { log($"sk: no se pudo escribir el marcador ({ex.Message})"); }
 
@@ -194,10 +194,10 @@ public static class ReduceTexturas
                     if (png) bitmap.Save(tmp, ImageFormat.Png);
                     else
                     {
-                        var jpege = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+                        var jpegCodec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
                         using var parametros = new EncoderParameters(1);
                         parametros.Param[0] = new EncoderParameter(Encoder.Quality, (long)Calidad);
-                        bitmap.Save(tmp, jpege, parametros);
+                        bitmap.Save(tmp, jpegCodec, parametros);
                     }
                     File.Move(tmp, destino, true);
                 }

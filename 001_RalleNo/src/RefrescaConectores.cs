@@ -18,9 +18,9 @@ public static class RefrescaConectores
         {
             try
             {
-                foreach (var built in PuenteSketchUp.Instaladas().Where(PuenteSketchUp.TieneConector).ToList())
-                    Refresca("SketchUp " + built, "sketchup", "velberex_connector.rb",
-                        Path.Combine(PuenteSketchUp.DirPlugins(built), "velberex_connector.rb"));
+                foreach (var version in PuenteSketchUp.Instaladas().Where(PuenteSketchUp.TieneConector).ToList())
+                    Refresca("SketchUp " + version, "sketchup", "velberex_connector.rb",
+                        Path.Combine(PuenteSketchUp.DirPlugins(version), "velberex_connector.rb"));
             }
             catch (Exception ex) { Registro.Log("Refresco de conectores de SketchUp: " + ex.Message); }
 
@@ -72,12 +72,12 @@ public static class RefrescaConectores
 
             try
             {
-                foreach (var f in PuenteUnity.Instaladas())
-                    foreach (var p in PuenteUnity.ProyectosAbiertos(f, null))
+                foreach (var version in PuenteUnity.Instaladas())
+                    foreach (var p in PuenteUnity.ProyectosAbiertos(version, null))
                         if (PuenteUnity.TieneConector(p.Ruta) && PuenteUnity.NecesitaActualizar(p.Ruta))
                         {
                             PuenteUnity.InstalaEn(p.Ruta);
-                            Registro.Log("Conector de Unity " + f + " actualizado en el proyecto abierto: " + p.Ruta);
+                            Registro.Log("Conector de Unity " + version + " actualizado en el proyecto abierto: " + p.Ruta);
                         }
             }
             catch (Exception ex) { Registro.Log("Refresco de conectores de Unity: " + ex.Message); }

@@ -188,7 +188,7 @@ public static class Resolver
     /// <summary>
     /// "Car_wreck_2.max" / "Car_wreck_2---3ds_max_corona.max" → "car_wreck_2",
     /// "car_wreck_2#3ds_max_corona" (la convención de ambas fuentes: minúsculas
-    /// y "---"→"#", REVISION_AGENTE.md §3.2 / §4.10).
+    /// y "---"→"#").
     /// </summary>
     private static string Clave(string segmento)
         => Path.GetFileNameWithoutExtension(segmento).Replace("---", "#").ToLowerInvariant().Trim();
@@ -212,9 +212,9 @@ public static class Resolver
         string ruta = UltimoSegmento(path ?? "");              // "Modelos/La_taverna_2149" / "2149"
         if (ruta.Length == 0 && !string.IsNullOrWhiteSpace(url))
         {
-            string unescUrl = Uri.TryCreate(url, UriKind.Absolute, out var uObj)
+            string rutaUrl = Uri.TryCreate(url, UriKind.Absolute, out var uObj)
                 ? uObj.AbsolutePath : url.Split('?')[0];
-            ruta = Uri.UnescapeDataString(UltimoSegmento(unescUrl));
+            ruta = Uri.UnescapeDataString(UltimoSegmento(rutaUrl));
         }
 
         using var cx = new SqliteConnection(new SqliteConnectionStringBuilder

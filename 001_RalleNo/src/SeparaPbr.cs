@@ -38,9 +38,9 @@ public static class SeparaPbr
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var dir = Path.GetDirectoryName(Path.GetFullPath(gltf))!;
         // pbr/ y sk/ cuelgan de la carpeta padre de la del .gltf
-        var canvas = Path.GetDirectoryName(dir) ?? dir;
-        var dirSalida = salida ?? Path.Combine(canvas, "pbr");
-        var dirSk = reducidas ?? Path.Combine(canvas, "sk");
+        var dirModelo = Path.GetDirectoryName(dir) ?? dir;
+        var dirSalida = salida ?? Path.Combine(dirModelo, "pbr");
+        var dirSk = reducidas ?? Path.Combine(dirModelo, "sk");
 
         JsonObject? json;
         try
@@ -61,11 +61,11 @@ public static class SeparaPbr
             foreach (var m in materiales)
                 if (m is JsonObject mat)
                 {
-                    Cer((mat["pbrMetallicRoughness"] as JsonObject)?["metallicRoughnessTexture"], true);
-                    Cer(mat["occlusionTexture"], false);
+                    AnotaUso((mat["pbrMetallicRoughness"] as JsonObject)?["metallicRoughnessTexture"], true);
+                    AnotaUso(mat["occlusionTexture"], false);
                 }
 
-        void Cer(JsonNode? texInfo, bool mr)
+        void AnotaUso(JsonNode? texInfo, bool mr)
         {
             if (texInfo is not JsonObject info || info["index"] is not JsonValue iv || !iv.TryGetValue(out int t) || t < 0) return;
             if (json!["textures"] is not JsonArray texs || t >= texs.Count) return;
@@ -90,7 +90,7 @@ public static class SeparaPbr
             string ruta;
             try { ruta = Resuelve(dir, uri); }
             catch (Exception ex) { saltadas++; log($"pbr: imagen {src}: uri no válida ({ex.Message}); se salta"); continue; }
-            if (!EstaDentro(ruta, canvas))
+            if (!EstaDentro(ruta, dirModelo))
             {
                 saltadas++;
                 log($"pbr: imagen {src}: «{uri}» queda fuera de la carpeta del modelo; se salta");
@@ -165,20 +165,20 @@ public static class SeparaPbr
     {
         using var ms = new MemoryStream(File.ReadAllBytes(ruta));
         using var bmp = new Bitmap(ms);
-        Bitmap? ded = null;
+        Bitmap? escalada = null;
         // solo se escala lo que pasa del lado máximo
         var src = bmp;
         if (Math.Max(bmp.Width, bmp.Height) > LadoMaxMapaPbr)
         {
             var f = LadoMaxMapaPbr / (double)Math.Max(bmp.Width, bmp.Height);
-            ded = ReduceTexturas.Escala(bmp,
+            escalada = ReduceTexturas.Escala(bmp,
                 Math.Max(1, (int)Math.Round(bmp.Width * f)),
                 Math.Max(1, (int)Math.Round(bmp.Height * f)),
                 System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            src = ded;
+            src = escalada;
         }
         try { return Canales(src, pendientes, ct); }
-        finally { ded?.Dispose(); }
+        finally { escalada?.Dispose(); }
     }
 
     /// <summary>Escribe cada canal pendiente del bitmap como JPG en escala de grises y devuelve
@@ -206,11 +206,11 @@ public static class SeparaPbr
         {
             ct.ThrowIfCancellationRequested();
             // BGRA: la oclusión sale de R, la rugosidad de G y el metal de B
-            var src = canal == 0 ? 2 : (canal == 1 ? 1 : 0);
-            var val = new Bitmap(ancho, alto, PixelFormat.Format24bppRgb);
+            var byteCanal = canal == 0 ? 2 : (canal == 1 ? 1 : 0);
+            var gris = new Bitmap(ancho, alto, PixelFormat.Format24bppRgb);
             try
             {
-                var salida = val.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+                var salida = gris.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
                 try
                 {
                     var fila = new byte[Math.Abs(salida.Stride)];
@@ -220,7 +220,7 @@ public static class SeparaPbr
                         for (int x = 0; x < ancho; x++)
                         {
                             // sin invertir; el mismo valor en los tres canales (gris)
-                            var v = px[offEntrada + x * 4 + src];
+                            var v = px[offEntrada + x * 4 + byteCanal];
                             var fo = x * 3;
                             fila[fo] = v;
                             fila[fo + 1] = v;
@@ -229,15 +229,15 @@ public static class SeparaPbr
                         System.Runtime.InteropServices.Marshal.Copy(fila, 0, salida.Scan0 + y * salida.Stride, fila.Length);
                     }
                 }
-                finally { val.UnlockBits(salida); }
+                finally { gris.UnlockBits(salida); }
                 var tmp = ruta + ".tmp";
-                try { val.Save(tmp, jpegCodec, parametros); File.Move(tmp, ruta, true); }
+                try { gris.Save(tmp, jpegCodec, parametros); File.Move(tmp, ruta, true); }
                 catch { try { File.Delete(tmp); } catch { } throw; }
                 hechos++;
             }
             finally
             {
-                val?.Dispose();
+                gris?.Dispose();
             }
         }
 

@@ -61,7 +61,7 @@ public static class ApiRemota
         {
             if (!string.IsNullOrWhiteSpace(cfg.ApiClaveFichero) && File.Exists(cfg.ApiClaveFichero))
             {
-                // LEC-04: el patrón se escapa con Regex.Escape — antes, una variable con un
+                // El patrón se escapa con Regex.Escape — antes, una variable con un
                 // carácter de regex (un punto, sobre todo por el FQDN de la URL de la API
                 // personalizada) hacía que el regex coincidiera con OTRA variable.
                 var rx = new Regex(@"^\s*(?:export\s+)?" + Regex.Escape(nombre) + @"\s*=\s*(.*?)\s*$");
